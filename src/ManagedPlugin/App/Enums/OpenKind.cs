@@ -1,0 +1,8 @@
+namespace Plugin.App.Enums
+{
+	public enum OpenKind
+	{
+		Default,
+		QuickCheckin
+	}
+}
