@@ -99,3 +99,18 @@ namespace Plugin.App.Wpf.Controls
         }
     }
 }
+
+namespace Plugin.App.Wpf.Controls
+{
+    /// <summary>
+    /// Кнопка добавления рекомендованного блюда в заказ
+    /// </summary>
+    public partial class AddProductButton : System.Windows.Controls.UserControl
+    {
+        public AddProductButton(AddProductItem product)
+        {
+            InitializeComponent();
+            DataContext = new AddProductButtonViewModel(this) { Product = product };
+        }
+    }
+}

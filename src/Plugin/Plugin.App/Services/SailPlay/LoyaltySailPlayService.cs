@@ -26,6 +26,7 @@ using Newtonsoft.Json;
 using Plugin.App.Core.Exceptions;
 using Resto.Front.Api.Extensions;
 using ExternalPaymentItemAdditionalData = Resto.Front.Api.Data.Payments.ExternalPaymentItemAdditionalData;
+using ICredentials = Resto.Front.Api.Data.Security.ICredentials;
 
 namespace Plugin.App.Services.SailPlay
 {
