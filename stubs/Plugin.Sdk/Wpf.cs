@@ -110,7 +110,7 @@ namespace Plugin.Sdk.Wpf.Services
 		protected abstract bool IsDarkTheme { get; }
 
 		public void Load() =>
-			Current = new Uri($"pack://application:,,,/Stubs;component/Plugin.Sdk/Themes/{(IsDarkTheme ? "Dark" : "Light")}.xaml");
+			Current = new Uri($"/Stubs;component/Plugin.Sdk/Themes/{(IsDarkTheme ? "Dark" : "Light")}.xaml", UriKind.Relative);
 	}
 }
 
