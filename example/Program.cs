@@ -68,6 +68,10 @@ while ((line = Console.ReadLine()) != null)
 		case "pay-by-hand": host.AddPaymentByHand(order, Tail(1), decimal.Parse(words[0])); break;
 		case "close": host.CloseOrder(order); break;
 		case "storno": host.StornoOrder(order); break;
+		case "points":
+			// What the cashier does on the loyalty screen, which can't open here: the points to write off.
+			Autofac.ResolutionExtensions.Resolve<Plugin.App.Interfaces.ILoyaltySailPlayService>(Plugin.Sdk.Wpf.PluginContext.Container).AddProvisionalPoints(decimal.Parse(rest), order);
+			break;
 		case "answer": host.Answers.Enqueue(rest); break;
 		case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest))); break;
 		case "show": Show(); break;

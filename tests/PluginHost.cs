@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Clients.SailPlay;
 using Plugin.App;
@@ -23,6 +24,12 @@ namespace Plugin.Tests
 			Host.PaymentTypes.Add(new PaymentType { Name = "Наличные", Kind = PaymentTypeKind.Cash });
 			Host.PaymentTypes.Add(new PaymentType { Name = "Discount (SailPlay)", Kind = PaymentTypeKind.External, PaymentSystemKey = "sp_discount" });
 			Host.PaymentTypes.Add(new PaymentType { Name = "SailPlay", Kind = PaymentTypeKind.External, PaymentSystemKey = "sp_points" });
+			Host.Products.Add(new Product { Name = "Бургер", Number = "1001", Price = 350 });
+			Host.Products.Add(new Product { Name = "Комментарий гостя", Number = "13579024680135790123" });
+			SailPlayStore.TagCategories["Visible"] = new List<string> { "vip" };
+			SailPlayStore.TagCategories["Manual"] = new List<string> { "birthday" };
+			SailPlayStore.Users.Add(new StoreUser { Phone = "79001234567", OriginUserId = "1234567890", FirstName = "Иван", Points = 500, Tags = new List<string> { "vip" } });
+			SailPlayStore.Promocodes.Add(new StorePromocode { Number = "SALE10", Percent = 10 });
 			Plugin = new SailPlayPlugin();
 		}
 
@@ -31,6 +38,20 @@ namespace Plugin.Tests
 		public FrontHost Host { get; }
 
 		public SailPlayPlugin Plugin { get; }
+
+		/// <summary>A new order of two burgers, with the SailPlay guest's iiko client when withGuest.</summary>
+		public Order Order(bool withGuest = true, bool delivery = false)
+		{
+			var order = Host.CreateOrder(delivery);
+			Host.AddProduct(order, "1001", 2);
+			if (withGuest)
+			{
+				var client = new Client { Name = "Иван", CardNumber = "1234567890" };
+				Host.Clients.Add(client);
+				order.CustomerIds.Add(client.Id);
+			}
+			return order;
+		}
 
 		public T Resolve<T>() => Autofac.ResolutionExtensions.Resolve<T>(Sdk.Wpf.PluginContext.Container);
 

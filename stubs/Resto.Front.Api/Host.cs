@@ -24,14 +24,26 @@ using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api
 {
-	public class Entity : INamedEntity, IOrderGuestItem, IRestaurant, ITerminalsGroup, ITerminal, IPointOfSale, IOrderType, IRemovalType, IDiscountItem
+	public class Entity : INamedEntity, IOrderGuestItem, IRestaurant, ITerminalsGroup, ITerminal, IPointOfSale
 	{
 		public Guid Id { get; set; } = Guid.NewGuid();
 		public string Name { get; set; }
-		public OrderServiceType OrderServiceType { get; set; }
-		public WriteoffType WriteoffType { get; set; }
-		public decimal DiscountSum { get; set; }
 		public override string ToString() => Name;
+	}
+
+	public class OrderType : Entity, IOrderType
+	{
+		public OrderServiceType OrderServiceType { get; set; }
+	}
+
+	public class RemovalType : Entity, IRemovalType
+	{
+		public WriteoffType WriteoffType { get; set; }
+	}
+
+	public class Discount : Entity, IDiscountItem
+	{
+		public decimal DiscountSum { get; set; }
 	}
 
 	public class User : Entity, IUser, ICredentials
@@ -102,7 +114,7 @@ namespace Resto.Front.Api
 			$"{Product.Name} x{Amount} = {ResultSum}" + string.Concat(Modifiers.Select(m => $" +{m.Product.Name}")) + (Comment == null ? "" : $" «{Comment}»");
 	}
 
-	public class Order : Entity, IDeliveryOrder
+	public class Order : Entity, IOrder
 	{
 		public int Number { get; set; }
 		public OrderStatus Status { get; set; }
@@ -114,14 +126,12 @@ namespace Resto.Front.Api
 		public List<Entity> Guests { get; } = new List<Entity>();
 		public List<PaymentItem> Payments { get; } = new List<PaymentItem>();
 		public List<Guid> CustomerIds { get; } = new List<Guid>();
-		public List<Entity> AppliedDiscounts { get; } = new List<Entity>();
+		public List<Discount> AppliedDiscounts { get; } = new List<Discount>();
 		public Dictionary<string, string> ExternalData { get; } = new Dictionary<string, string>();
 		/// <summary>While true, the order is being edited elsewhere: changing its external data fails.</summary>
 		public bool InUse { get; set; }
 		public decimal FullSum => Items.Where(i => !i.Deleted).Sum(i => i.ResultSum);
 		public decimal ResultSum => FullSum - AppliedDiscounts.Sum(d => d.DiscountSum);
-		public string OriginName { get; set; }
-		public IOrderType OrderType { get; set; }
 		IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
 		IReadOnlyList<IOrderGuestItem> IOrder.Guests => Guests;
 		IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
@@ -130,7 +140,11 @@ namespace Resto.Front.Api
 	}
 
 	/// <summary>A delivery order: an order with a delivery type and, maybe, the source it came from.</summary>
-	public class DeliveryOrder : Order { }
+	public class DeliveryOrder : Order, IDeliveryOrder
+	{
+		public string OriginName { get; set; }
+		public IOrderType OrderType { get; set; }
+	}
 
 	/// <summary>The in-memory iikoFront.</summary>
 	public sealed class FrontHost : IOperationService, INotificationService, IViewManager, IReceiptPrinter, IIntegrationService
@@ -206,7 +220,7 @@ namespace Resto.Front.Api
 		public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
 		public List<Client> Clients { get; } = new List<Client>();
 		public List<Order> Orders { get; } = new List<Order>();
-		public List<Entity> RemovalTypes { get; } = new List<Entity> { new Entity { Name = "Без списания", WriteoffType = WriteoffType.None } };
+		public List<RemovalType> RemovalTypes { get; } = new List<RemovalType> { new RemovalType { Name = "Без списания", WriteoffType = WriteoffType.None } };
 		/// <summary>Answers to the next popups: "yes"/"no" for a question, the PIN for a PIN request.</summary>
 		public Queue<string> Answers { get; } = new Queue<string>();
 		/// <summary>Everything the host has shown: messages, popups, printed lines.</summary>
@@ -229,7 +243,7 @@ namespace Resto.Front.Api
 		public Order CreateOrder(bool delivery = false, string originName = null)
 		{
 			var order = delivery
-				? new DeliveryOrder { OriginName = originName, OrderType = new Entity { Name = "Доставка", OrderServiceType = OrderServiceType.DeliveryByCourier } }
+				? new DeliveryOrder { OriginName = originName, OrderType = new OrderType { Name = "Доставка", OrderServiceType = OrderServiceType.DeliveryByCourier } }
 				: new Order();
 			order.Number = Orders.Count + 1;
 			order.Cashier = order.Waiter = CurrentUser;
