@@ -58,6 +58,7 @@ while ((line = Console.ReadLine()) != null)
 		case "order": order = host.CreateOrder(Opt(0) == "delivery", Opt(1)); Show(); break;
 		case "use": order = host.Orders[int.Parse(words[0]) - 1]; break;
 		case "add": host.AddProduct(order, words[0], words.Length > 1 ? decimal.Parse(words[1]) : 1); break;
+		case "data": order.ExternalData[words[0]] = Tail(1); break;
 		case "lock": order.InUse = words[0] == "yes"; break;
 		case "scan": Console.WriteLine($"handled by the plugin: {host.ScanBarcode(order, rest)}"); break;
 		case "menu": host.PressPluginButton(rest); break;
@@ -92,7 +93,7 @@ void Show()
 	foreach (var client in order.CustomerIds.Select(id => host.Clients.First(c => c.Id == id)))
 		Console.WriteLine($"    guest: {client.Name}, card {client.CardNumber}, phone {client.Phones.FirstOrDefault()?.Value}, e-mail {client.Emails.FirstOrDefault()?.Value}");
 	foreach (var data in order.ExternalData)
-		Console.WriteLine($"    data: {data.Key} = {data.Value}");
+		Console.WriteLine($"    data: {data.Key} = {System.Text.RegularExpressions.Regex.Replace(data.Value, @"\s+", " ")}");
 }
 
 void ShowStore()

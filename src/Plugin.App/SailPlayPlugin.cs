@@ -6,6 +6,8 @@ using Autofac;
 using Autofac.Core;
 using Clients.SailPlay;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
 using Plugin.App.Services;
@@ -39,7 +41,7 @@ namespace Plugin.App
             builder.RegisterInstance(Resto.Front.Api.PluginContext.Operations).As<IOperationService>();
             builder.RegisterInstance(Resto.Front.Api.PluginContext.Notifications).As<INotificationService>();
             builder.RegisterInstance(logger).As<ILogger>();
-            builder.RegisterInstance(new CachingService()).As<IAppCache>();
+            builder.RegisterInstance(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())))).As<IAppCache>();
             builder.RegisterType<GeneralConstantsService>().As<IGeneralConstantsService>().SingleInstance();
             builder.Register(c => c.Resolve<IOperationService>().AuthenticateByPin(c.Resolve<IGeneralConstantsService>().IikoUserPin))
                 .As<ICredentials>().SingleInstance();

@@ -39,7 +39,7 @@ namespace Plugin.App.Workers
             IOrderUserService orderUserService,
             IOrderProductCommentService orderProductCommentService,
             RemoteConfigurationService<SailPlayPluginConfig> configurationService) 
-            : base(nameof(SendOrdersWorker), 
+            : base(nameof(ChekinWorker), 
                    TimeSpan.FromSeconds(10), 
                    false, logger)
         {

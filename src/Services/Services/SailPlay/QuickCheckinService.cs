@@ -106,7 +106,10 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 		var quickCheckin = ConvertFromBarcode(scanValue);
 
 		if (quickCheckin is null)
+		{
 			operationService.AddWarningMessage("Отсканирован некорректный qr-код");
+			return default;
+		}
 
 		if (quickCheckin!.HasGuest())
 		{
