@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Clients.SailPlay;
 using Plugin.App.Interfaces;
@@ -90,23 +88,13 @@ namespace Plugin.Tests
 		[Fact]
 		public void PaymentsAreLoggedBeforeTheCheque()
 		{
-			var output = new StringWriter();
-			var console = Console.Out;
-			Console.SetOut(output);
-			try
-			{
-				using var plugin = new PluginHost();
-				var order = plugin.Order();
-				plugin.Host.AddPaymentByHand(order, "Наличные", 700);
+			using var plugin = new PluginHost();
+			var order = plugin.Order();
+			plugin.Host.AddPaymentByHand(order, "Наличные", 700);
 
-				plugin.Host.CloseOrder(order);
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
+			plugin.Host.CloseOrder(order);
 
-			Assert.Contains("payment types: [{\"Type\": {\"Kind\": \"Cash\"", output.ToString());
+			Assert.Contains("payment types: [{\"Type\": {\"Kind\": \"Cash\"", plugin.Log.ToString());
 		}
 
 		[Fact]

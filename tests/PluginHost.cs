@@ -13,12 +13,15 @@ namespace Plugin.Tests
 	{
 		public const string Config = "{\"FirstSailPlayAccount\":{\"Server\":\"https://127.0.0.1:1\",\"PinCode\":\"1111\",\"StoreDepartmentId\":\"1\",\"StoreDepartmentKey\":\"key\"}}";
 
+		private readonly TextWriter _console = Console.Out;
+
 		public PluginHost(string config = Config)
 		{
+			Console.SetOut(Log);
 			SailPlayStore.Reset();
 			Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 			File.WriteAllText(Path.Combine(Folder, "sailplay_plugin_config.json"), config);
-			Host = new FrontHost(Folder) { Output = _ => { } };
+			Host = new FrontHost(Folder);
 			Host.Users.Add(new User { Name = "Плагин", Pin = "USER_PIN" });
 			Host.Users.Add(new User { Name = "Админ", Pin = "9999", IsAdmin = true });
 			Host.PaymentTypes.Add(new PaymentType { Name = "Наличные", Kind = PaymentTypeKind.Cash });
@@ -32,6 +35,9 @@ namespace Plugin.Tests
 			SailPlayStore.Promocodes.Add(new StorePromocode { Number = "SALE10", Percent = 10 });
 			Plugin = new SailPlayPlugin();
 		}
+
+		/// <summary>What the plugin logged and the host printed.</summary>
+		public StringWriter Log { get; } = new StringWriter();
 
 		public string Folder { get; }
 
@@ -55,6 +61,10 @@ namespace Plugin.Tests
 
 		public T Resolve<T>() => Autofac.ResolutionExtensions.Resolve<T>(Sdk.Wpf.PluginContext.Container);
 
-		public void Dispose() => Plugin.Dispose();
+		public void Dispose()
+		{
+			Plugin.Dispose();
+			Console.SetOut(_console);
+		}
 	}
 }

@@ -12,6 +12,7 @@ using Clients.SailPlay.Params;
 using Clients.SailPlay.ResponceContent;
 using Newtonsoft.Json;
 using RestSharp;
+using Serilog;
 
 namespace Clients.SailPlay
 {
@@ -134,6 +135,7 @@ namespace Clients.SailPlay
 			if (SailPlayStore.Offline)
 			{
 				response.ResponseStatus = ResponseStatus.Error;
+				Log.Warning("SailPlay did not answer {Request}", typeof(T).Name);
 				return response;
 			}
 			lock (SailPlayStore.Sync)
@@ -147,6 +149,8 @@ namespace Clients.SailPlay
 			response.StatusCode = HttpStatusCode.OK;
 			response.ResponseStatus = ResponseStatus.Completed;
 			response.Content = JsonConvert.SerializeObject(response.Data);
+			if (response.Data.Status == ResponceStatus.Error)
+				Log.Warning("SailPlay answered {Request} with an error: {Message}", typeof(T).Name, response.Data.Message);
 			return response;
 		}
 

@@ -51,7 +51,7 @@ namespace Plugin.App.Workers
         {
             try
             {
-                var orders = _operationService.GetOrders(false, false)
+                var orders = _operationService.GetOrders(false, true)
                     .Where(item => item.Status == OrderStatus.Closed)
                     .Where(item => !CheckSent(item)).ToList();
 

@@ -10,7 +10,6 @@ using Plugin.App.Enums;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.SailPlay;
 using RestSharp;
-using Serilog;
 
 namespace Plugin.App.Services.SailPlay;
 
@@ -21,16 +20,14 @@ public sealed class SailPlayUserService : ISailPlayUserService
 	private readonly ITagsClient _tagsClient;
 	private readonly IPromocodeClient _promocodeClient;
 	private readonly IAppCache _appCache;
-	private readonly ILogger _logger;
 
 	/// <inheritdoc cref="ISailPlayUserService"/>
-	public SailPlayUserService(IUsersClient usersClient, ITagsClient tagsClient, IPromocodeClient promocodeClient, IAppCache appCache, ILogger logger)
+	public SailPlayUserService(IUsersClient usersClient, ITagsClient tagsClient, IPromocodeClient promocodeClient, IAppCache appCache)
 	{
 		_usersClient = usersClient;
 		_tagsClient = tagsClient;
 		_promocodeClient = promocodeClient;
 		_appCache = appCache;
-		_logger = logger;
 	}
 
 	/// <inheritdoc />
@@ -199,13 +196,5 @@ public sealed class SailPlayUserService : ISailPlayUserService
 		return tags.Where(tag => user.Tags.Contains(tag.TagValue)).ToList();
 	}
 
-	private T Data<T>(RestResponse<T> response) where T : class
-	{
-		if (response?.Data is null)
-			_logger.Warning("SailPlay did not answer: {Status} {Error}", response?.ResponseStatus, response?.ErrorMessage);
-		else if (response.Data is Clients.SailPlay.Base.BaseResponceContent { Status: ResponceStatus.Error } error)
-			_logger.Warning("SailPlay answered with an error: {Message}", error.Message);
-
-		return response?.Data;
-	}
+	private static T Data<T>(RestResponse<T> response) where T : class => response?.Data;
 }
