@@ -4,6 +4,7 @@ using System.Reactive.Disposables;
 using System.Reflection;
 using Autofac;
 using Autofac.Core;
+using Autofac.Features.ResolveAnything;
 using Clients.SailPlay;
 using LazyCache;
 using LazyCache.Providers;
@@ -70,6 +71,9 @@ namespace Plugin.App
             {
                 builder.RegisterType(service).AsImplementedInterfaces().SingleInstance();
             }
+
+            // view models, resolved by the dialog service with their parameters
+            builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
 
             var precreated = GetLoadableTypes().Where(type => type.GetCustomAttribute<PrecreationAttribute>() != null).ToList();
             foreach (var type in precreated)

@@ -147,6 +147,7 @@ namespace Clients.SailPlay
 						: Error<T>("Неверные учетные данные подразделения SailPlay");
 			}
 			response.StatusCode = HttpStatusCode.OK;
+			response.IsSuccessStatusCode = true;
 			response.ResponseStatus = ResponseStatus.Completed;
 			response.Content = JsonConvert.SerializeObject(response.Data);
 			if (response.Data.Status == ResponceStatus.Error)
