@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
+using System.Reactive.Linq;
 using System.Linq;
 using System.Threading;
 using Autofac;
@@ -91,6 +93,27 @@ namespace Plugin.Tests
 			var saved = File.ReadAllText(Path.Combine(plugin.Folder, "sailplay_plugin_config.json")).GetObjectFromJson<SailPlayPluginConfig>();
 			Assert.Equal((true, true), (saved.OrderHandlingRule.SendingHallOrders, saved.OrderHandlingRule.SendingDeliveryOrders));
 			Assert.Equal(new[] { "site", "app" }, saved.OrderHandlingRule.SourcesForSendig);
+		}
+
+		[Fact]
+		public void ConfiguratorNotifiesEachReactivePropertyTheLoadedConfigChanges()
+		{
+			using var plugin = new PluginHost();
+			var configurator = Sdk.Wpf.PluginContext.Container.Resolve<SailPlayConfiguratorViewModel>(
+				new NamedParameter("viewManager", plugin.Host), new TypedParameter(typeof(IScreen), new Screen()));
+			var changed = new List<string>();
+			configurator.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+			var configuration = plugin.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
+			var config = configuration.Load();
+			config.FirstSailPlayAccount.PinCode = "2222";
+			config.DarkMode = true;
+			config.TagList = new List<string> { "regular" };
+			configuration.Save(config);
+
+			configurator.LoadConfigCommand.Execute().Subscribe();
+
+			Assert.Equal(new[] { "PinCode", "TagsList", "DarkMode" }, changed);
+			Assert.True(configurator.DarkMode);
 		}
 
 		[Fact]

@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Autofac;
 using Autofac.Core;
 using Plugin.Sdk.Wpf.Enums;
@@ -85,6 +87,28 @@ namespace Plugin.Sdk.Wpf.Services
 
 		public void ShowDialog<TViewModel>(ProcessAttachingType attachingType, string title, params Parameter[] parameters) where TViewModel : IRoutableViewModel
 		{
+			Exception error = null;
+			var thread = new Thread(() =>
+			{
+				try
+				{
+					ShowWindow<TViewModel>(title, parameters);
+				}
+				catch (Exception e)
+				{
+					error = e;
+				}
+			});
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			thread.Join();
+			if (error != null)
+				throw error;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void ShowWindow<TViewModel>(string title, Parameter[] parameters) where TViewModel : IRoutableViewModel
+		{
 			var screen = new AppRouterScreen();
 			var viewModel = PluginContext.Container.Resolve<TViewModel>(parameters.Append(new TypedParameter(typeof(IScreen), screen)));
 			screen.Router.Navigate.Execute(viewModel).Subscribe();
@@ -135,6 +159,8 @@ namespace Plugin.Sdk.Wpf.ViewModels
 			var window = new Window { Content = content, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterScreen };
 			if (ResourceService.Current != null)
 				window.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = ResourceService.Current });
+			window.SetResourceReference(Control.BackgroundProperty, "WindowBackground");
+			window.SetResourceReference(Control.ForegroundProperty, "WindowForeground");
 			Router.CurrentViewModel.Subscribe(viewModel =>
 			{
 				var view = viewModel == null ? null : ViewLocator.Current.ResolveView(viewModel);

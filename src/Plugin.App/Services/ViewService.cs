@@ -4,6 +4,7 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Models.SailPlay;
 using Plugin.App.Wpf.ViewModels;
+using Plugin.App.Wpf.Views;
 using Plugin.Sdk.Wpf.Enums;
 using Plugin.Sdk.Wpf.Interfaces;
 using ReactiveUI;
@@ -11,6 +12,7 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
+using Splat;
 
 namespace Plugin.App.Services
 {
@@ -22,6 +24,9 @@ namespace Plugin.App.Services
         public ViewService(IDialogService dialogService)
         {
             _dialogService = dialogService;
+
+            Locator.CurrentMutable.Register(() => new SailPlayConfiguratorView(), typeof(IViewFor<SailPlayConfiguratorViewModel>));
+            Locator.CurrentMutable.Register(() => new OrderSendParametersView(), typeof(IViewFor<OrderSendParametersViewModel>));
         }
 
         /// <inheritdoc />

@@ -1,0 +1,9 @@
+using Plugin.App.Wpf.ViewModels;
+
+namespace Plugin.App.Wpf.Views
+{
+	public partial class SailPlayConfiguratorView : ReactiveView<SailPlayConfiguratorViewModel>
+	{
+		public SailPlayConfiguratorView() => InitializeComponent();
+	}
+}
