@@ -35,11 +35,6 @@ namespace Plugin.Tests
 {
 	public class ConfigurationTests
 	{
-		private sealed class Screen : IScreen
-		{
-			public RoutingState Router { get; } = new RoutingState();
-		}
-
 		private static SailPlayPluginConfigurationService ConfigurationIn(string folder)
 		{
 			new FrontHost(folder);

@@ -1,13 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Autofac;
+using Autofac.Core;
+using ReactiveUI;
+using Resto.Front.Api.Data.Orders;
 using Clients.SailPlay;
 using Plugin.App;
 using Resto.Front.Api;
+using Order = Resto.Front.Api.Order;
 using Resto.Front.Api.Data.Payments;
 
 namespace Plugin.Tests
 {
+	public sealed class Screen : IScreen
+	{
+		public RoutingState Router { get; } = new RoutingState();
+	}
+
 	/// <summary>A fresh host stand-in and SailPlay store with the plugin started in them, as iikoFront starts it.</summary>
 	public sealed class PluginHost : IDisposable
 	{
@@ -59,7 +70,18 @@ namespace Plugin.Tests
 			return order;
 		}
 
-		public T Resolve<T>() => Autofac.ResolutionExtensions.Resolve<T>(Sdk.Wpf.PluginContext.Container);
+		/// <summary>A view model as the plugin's windows get it, on a router screen of its own.</summary>
+		public T ViewModel<T>(IOrder order, params Parameter[] parameters) => Sdk.Wpf.PluginContext.Container.Resolve<T>(parameters.Concat(new Parameter[]
+		{
+			new TypedParameter(typeof(IOrder), order), new NamedParameter("viewManager", Host), new NamedParameter("operationService", Host),
+			new TypedParameter(typeof(IScreen), Screen)
+		}));
+
+		public RoutingState Router => Screen.Router;
+
+		public Screen Screen { get; } = new Screen();
+
+		public T Resolve<T>() => Sdk.Wpf.PluginContext.Container.Resolve<T>();
 
 		public void Dispose()
 		{

@@ -382,6 +382,7 @@ namespace Resto.Front.Api.Editors
 	public interface IEditSession
 	{
 		IOrderProductItemStub AddOrderProductItem(decimal amount, IProduct product, IOrder order, IOrderGuestItem guest);
+		void AddOrderProductModifier(decimal amount, IProduct modifier, IOrder order, IOrderProductItemStub item, IProductGroupModifier groupModifier);
 		void ChangeOrderItemComment(string comment, IOrder order, IOrderProductItemStub item);
 		void AddPaymentItem(decimal sum, PaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order);
 		void ChangePaymentItemSum(decimal sum, decimal tipsSum, decimal sumWithTips, IPaymentItem paymentItem, IOrder order);

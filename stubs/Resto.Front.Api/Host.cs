@@ -174,6 +174,9 @@ namespace Resto.Front.Api
 				return item;
 			}
 
+			public void AddOrderProductModifier(decimal amount, IProduct modifier, IOrder order, IOrderProductItemStub item, IProductGroupModifier groupModifier) =>
+				Changes.Add(_ => ((OrderProductItem)item).Modifiers.Add(new OrderProductItem { Product = modifier, Amount = amount, Price = modifier.Price }));
+
 			public void ChangeOrderItemComment(string comment, IOrder order, IOrderProductItemStub item) =>
 				Changes.Add(_ => ((OrderProductItem)item).Comment = comment);
 
