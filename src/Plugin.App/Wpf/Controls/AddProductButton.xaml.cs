@@ -98,10 +98,7 @@ namespace Plugin.App.Wpf.Controls
             });
         }
     }
-}
 
-namespace Plugin.App.Wpf.Controls
-{
     /// <summary>
     /// Кнопка добавления рекомендованного блюда в заказ
     /// </summary>
