@@ -1,4 +1,5 @@
 using Plugin.App.Workers;
+using Plugin.Sdk.Wpf.Services;
 using Xunit;
 
 namespace Plugin.Tests
@@ -19,6 +20,15 @@ namespace Plugin.Tests
 
 			Assert.False(plugin.Host.ScanBarcode(plugin.Host.CreateOrder(), "s_p:{not json"));
 			Assert.Contains("[warning] Отсканирован некорректный qr-код", plugin.Host.Shown);
+		}
+
+		[Fact]
+		public void ThemeFollowsDarkMode()
+		{
+			using (new PluginHost(PluginHost.Config.Remove(PluginHost.Config.Length - 1) + ",\"DarkMode\":true}"))
+				Assert.EndsWith("/Themes/Dark.xaml", ResourceService.Current.OriginalString);
+			using (new PluginHost())
+				Assert.EndsWith("/Themes/Light.xaml", ResourceService.Current.OriginalString);
 		}
 	}
 }

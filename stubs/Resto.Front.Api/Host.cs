@@ -58,8 +58,10 @@ namespace Resto.Front.Api
 		public IProductGroup Parent { get; set; }
 	}
 
-	public class Product : ProductGroup, IProduct
+	public class Product : Entity, IProduct
 	{
+		public string Number { get; set; }
+		public IProductGroup Parent { get; set; }
 		public decimal Price { get; set; }
 		public bool IsActive { get; set; } = true;
 	}
