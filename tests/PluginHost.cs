@@ -22,7 +22,7 @@ namespace Plugin.Tests
 	/// <summary>A fresh host stand-in and SailPlay store with the plugin started in them, as iikoFront starts it.</summary>
 	public sealed class PluginHost : IDisposable
 	{
-		public const string Config = "{\"FirstSailPlayAccount\":{\"Server\":\"https://127.0.0.1:1\",\"PinCode\":\"1111\",\"StoreDepartmentId\":\"1\",\"StoreDepartmentKey\":\"key\"}}";
+		public const string Config = "{\"FirstSailPlayAccount\":{\"Server\":\"https://127.0.0.1:1\",\"PinCode\":\"1111\",\"StoreDepartmentId\":\"1\",\"StoreDepartmentKey\":\"key\"},\"IsBonusesUse\":true}";
 
 		private readonly TextWriter _console = Console.Out;
 

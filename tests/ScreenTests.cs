@@ -6,8 +6,10 @@ using Clients.SailPlay;
 using Clients.SailPlay.Models;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
+using Plugin.App.Models.Configs;
 using Plugin.App.Models.SailPlay;
 using Plugin.App.Wpf.ViewModels.Loyalty;
+using Plugin.Sdk.Services;
 using Resto.Front.Api;
 using Xunit;
 
@@ -57,13 +59,44 @@ namespace Plugin.Tests
 			loyalty.ApplyPoints();
 			Assert.Equal(350, loyalty.PointsToWriteOff);
 			loyalty.ClearPoints();
+			Assert.Equal(0, plugin.Resolve<ILoyaltySailPlayService>().GetProvisionalPoints(order));
+			loyalty.PointsToWriteOff = 100;
+			loyalty.ApplyPoints();
 			loyalty.ApplyPreference(loyalty.Preferences.Single());
 			Assert.Equal(new[] { "Бургер" }, loyalty.RecommendedProducts.Select(product => product.Name));
 			loyalty.DeleteUser();
 
+			Assert.Null(loyalty.User);
+			Assert.Equal(0, loyalty.PointsToWriteOff);
 			Assert.Equal(0, plugin.Resolve<ILoyaltySailPlayService>().GetProvisionalPoints(order));
 			Assert.Equal(new[] { "BDAY" }, plugin.Resolve<IOrderCouponService>().GetCoupons(order));
 			Assert.Empty(order.CustomerIds);
+		}
+
+		[Fact]
+		public void ScreensFollowTheBonusesAndRegistrationSettings()
+		{
+			using var plugin = new PluginHost();
+			var config = plugin.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>().Get();
+			config.IsBonusesUse = false;
+			config.RegistrationEnabled = true;
+			var order = plugin.Order();
+			var loyalty = plugin.ViewModel<LoyaltyViewModel>(order, new TypedParameter(typeof(WindowOptions), new WindowOptions()));
+			loyalty.PointsToWriteOff = 100;
+			loyalty.ApplyPoints();
+			Assert.Equal(0, plugin.Resolve<ILoyaltySailPlayService>().GetProvisionalPoints(order));
+
+			var anonymous = plugin.Order(withGuest: false);
+			var choice = plugin.ViewModel<ActionChoiceViewModel>(anonymous);
+			choice.Guest = "79000000000";
+			choice.FindGuest();
+			config.RegistrationEnabled = false;
+			choice.Guest = "79000000001";
+			choice.FindGuest();
+
+			Assert.Equal(new[] { "79001234567", "79000000000" }, SailPlayStore.Users.Select(user => user.Phone));
+			Assert.Single(anonymous.CustomerIds);
+			Assert.Equal(new[] { "[dialog] Ошибка: Гость не найден. [ОК]" }, plugin.Host.Shown.Where(line => line.StartsWith("[dialog]")));
 		}
 
 		[Fact]

@@ -70,6 +70,9 @@ namespace Plugin.Sdk.Wpf.Interfaces
 
 namespace Plugin.Sdk.Wpf.Services
 {
+	using System.Reactive.Concurrency;
+	using System.Windows;
+	using System.Windows.Threading;
 	using Plugin.Sdk.Wpf.Interfaces;
 	using Plugin.Sdk.Wpf.ViewModels;
 
@@ -109,11 +112,25 @@ namespace Plugin.Sdk.Wpf.Services
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void ShowWindow<TViewModel>(string title, Parameter[] parameters) where TViewModel : IRoutableViewModel
 		{
-			var screen = new AppRouterScreen();
-			var viewModel = PluginContext.Container.Resolve<TViewModel>(parameters.Append(new TypedParameter(typeof(IScreen), screen)));
-			screen.Router.Navigate.Execute(viewModel).Subscribe();
-			screen.View.Title = title ?? string.Empty;
-			screen.View.ShowDialog();
+			// As ReactiveUI's WPF platform does for its UI thread: what is created here reports back on this window's thread.
+			// A nested dialog blocks its parent, so the parent's scheduler comes back when this window closes.
+			var previousScheduler = RxApp.MainThreadScheduler;
+			RxApp.MainThreadScheduler = new DispatcherScheduler(Dispatcher.CurrentDispatcher);
+			try
+			{
+				var screen = new AppRouterScreen();
+				var viewModel = PluginContext.Container.Resolve<TViewModel>(parameters.Append(new TypedParameter(typeof(IScreen), screen)));
+				screen.Router.Navigate.Execute(viewModel).Subscribe();
+				screen.View.Title = title ?? string.Empty;
+				// Shown without a modal loop, so hiding the window does not end it: its dispatcher runs until it is closed.
+				screen.View.Closed += (sender, args) => ((Window)sender).Dispatcher.InvokeShutdown();
+				screen.View.Show();
+				Dispatcher.Run();
+			}
+			finally
+			{
+				RxApp.MainThreadScheduler = previousScheduler;
+			}
 		}
 
 		private static void Show(string line)

@@ -9,6 +9,8 @@ using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
+using Serilog;
+using System;
 using System.Reactive;
 
 namespace Plugin.App.Wpf.ViewModels.Loyalty
@@ -18,6 +20,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 	/// </summary>
 	public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel
 	{
+		private readonly ILogger _logger;
 		private readonly IViewService _viewService;
 		private readonly IValidateService _validateService;
 		private readonly ISailPlayUserService _sailPlayUserService;
@@ -48,10 +51,11 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 		public ReactiveCommand<Unit, Unit> ApplyPromocodeCommand { get; }
 
-		public ActionChoiceViewModel(IViewService viewService, IValidateService validateService, ISailPlayUserService sailPlayUserService,
+		public ActionChoiceViewModel(ILogger logger, IViewService viewService, IValidateService validateService, ISailPlayUserService sailPlayUserService,
 			IOrderUserService orderUserService, ILoyaltySailPlayService loyaltyService, IOrderCouponService couponService, IDialogService dialogService,
 			RemoteConfigurationService<SailPlayPluginConfig> configurationService, IViewManager viewManager, IOperationService operationService, IOrder order, IScreen screen)
 		{
+			_logger = logger;
 			_viewService = viewService;
 			_validateService = validateService;
 			_sailPlayUserService = sailPlayUserService;
@@ -67,16 +71,24 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 			FindGuestCommand = ReactiveCommand.Create(FindGuest);
 			ApplyPromocodeCommand = ReactiveCommand.Create(ApplyPromocode);
+			FindGuestCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
+			ApplyPromocodeCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
 		}
 
 		/// <summary>
-		/// Находит гостя SailPlay по телефону или карте, добавляет его в заказ и открывает экран лояльности
+		/// Находит гостя SailPlay по телефону или карте (при включённой регистрации регистрирует нового), добавляет его в заказ и открывает экран лояльности
 		/// </summary>
 		public void FindGuest()
 		{
-			var user = _validateService.Phone(Guest) ? _sailPlayUserService.GetUserDataByPhone(Guest)
-				: _validateService.Card(Guest, _configurationService.Get().RangeCountCharCardNumber) ? _sailPlayUserService.GetUserData(Guest)
-				: null;
+			var config = _configurationService.Get();
+			var phone = _validateService.Phone(Guest);
+			var card = !phone && _validateService.Card(Guest, config.RangeCountCharCardNumber);
+			var user = phone ? _sailPlayUserService.GetUserDataByPhone(Guest) : card ? _sailPlayUserService.GetUserData(Guest) : null;
+
+			if ((phone || card) && (user is null || user.Status != ResponceStatus.Ok) && config.RegistrationEnabled)
+			{
+				user = _sailPlayUserService.CreateGuest(phone ? Guest : null, card ? Guest : null);
+			}
 
 			if (user is null || user.Status != ResponceStatus.Ok)
 			{

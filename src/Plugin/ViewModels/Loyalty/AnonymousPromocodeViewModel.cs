@@ -5,6 +5,8 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
+using Serilog;
+using System;
 using System.Collections.Generic;
 using System.Reactive;
 
@@ -15,6 +17,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 	/// </summary>
 	public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel
 	{
+		private readonly ILogger _logger;
 		private readonly ILoyaltySailPlayService _loyaltyService;
 		private readonly IOrderCouponService _couponService;
 		private readonly IDialogService _dialogService;
@@ -33,9 +36,10 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 		public ReactiveCommand<Unit, Unit> ApplyPromocodeCommand { get; }
 
-		public AnonymousPromocodeViewModel(ILoyaltySailPlayService loyaltyService, IOrderCouponService couponService, IDialogService dialogService,
+		public AnonymousPromocodeViewModel(ILogger logger, ILoyaltySailPlayService loyaltyService, IOrderCouponService couponService, IDialogService dialogService,
 			IOperationService operationService, IOrder order, IScreen screen)
 		{
+			_logger = logger;
 			_loyaltyService = loyaltyService;
 			_couponService = couponService;
 			_dialogService = dialogService;
@@ -45,6 +49,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 			Coupons = _couponService.GetCoupons(order);
 			ApplyPromocodeCommand = ReactiveCommand.Create(ApplyPromocode);
+			ApplyPromocodeCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
 		}
 
 		/// <summary>

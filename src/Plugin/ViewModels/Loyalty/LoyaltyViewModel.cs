@@ -2,7 +2,9 @@ using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
+using Plugin.App.Models.Configs;
 using Plugin.App.Models.SailPlay;
+using Plugin.Sdk.Services;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
@@ -23,6 +25,8 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 	/// </summary>
 	public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel
 	{
+		private readonly ILogger _logger;
+		private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
 		private readonly IOrderUserService _orderUserService;
 		private readonly ILoyaltySailPlayService _loyaltyService;
 		private readonly IOrderCouponService _couponService;
@@ -32,7 +36,8 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 		/// <summary>
 		/// Гость заказа
 		/// </summary>
-		public UserData User { get; }
+		[Reactive]
+		public UserData User { get; set; }
 
 		/// <summary>
 		/// Больше баллов списать нельзя
@@ -64,8 +69,11 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 		public LoyaltyViewModel(ILogger logger, IViewService viewService, IOrderUserService orderUserService, ILoyaltySailPlayService loyaltyService,
 			IOrderCouponService couponService, ISailPlayUserService sailPlayUserService, IProductService productService, ICredentials credentials,
-			IViewManager viewManager, IOperationService operationService, IOrder order, IScreen screen, WindowOptions windowOptions)
+			IViewManager viewManager, IOperationService operationService, RemoteConfigurationService<SailPlayPluginConfig> configurationService,
+			IOrder order, IScreen screen, WindowOptions windowOptions)
 		{
+			_logger = logger;
+			_configurationService = configurationService;
 			_orderUserService = orderUserService;
 			_loyaltyService = loyaltyService;
 			_couponService = couponService;
@@ -99,13 +107,22 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			ClearPointsCommand = ReactiveCommand.Create(ClearPoints);
 			ApplyPreferenceCommand = ReactiveCommand.Create<PreferenceItem>(ApplyPreference);
 			DeleteUserCommand = ReactiveCommand.Create(DeleteUser);
+			ApplyPointsCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
+			ClearPointsCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
+			ApplyPreferenceCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
+			DeleteUserCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
 		}
 
 		/// <summary>
-		/// Записывает баллы к списанию (не больше, чем можно списать)
+		/// Записывает баллы к списанию (не больше, чем можно списать), если списание бонусов включено
 		/// </summary>
 		public void ApplyPoints()
 		{
+			if (!_configurationService.Get().IsBonusesUse)
+			{
+				return;
+			}
+
 			_loyaltyService.AddProvisionalPoints(PointsToWriteOff, _order);
 			PointsToWriteOff = _loyaltyService.GetProvisionalPoints(_order);
 		}
@@ -131,6 +148,8 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 		{
 			_loyaltyService.ClearProvisionalPoints(_order);
 			_orderUserService.DeleteUser(_order, _operationService);
+			User = null;
+			PointsToWriteOff = 0;
 		}
 
 		private void SetWindowVisible(bool visible)

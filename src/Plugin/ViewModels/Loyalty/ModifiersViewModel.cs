@@ -1,5 +1,6 @@
 using Plugin.App.Models.SailPlay;
 using ReactiveUI;
+using Serilog;
 using Resto.Front.Api.Data.Assortment;
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			public bool IsChecked { get; set; }
 		}
 
+		private readonly ILogger _logger;
 		private readonly AddProductItem _product;
 
 		public List<SelectableModifier> Modifiers { get; }
@@ -38,12 +40,14 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 		public ReactiveCommand<Unit, Unit> AddProductCommand { get; }
 
-		public ModifiersViewModel(AddProductItem product, IReadOnlyList<IProductGroupModifier> modifiers, IScreen screen)
+		public ModifiersViewModel(ILogger logger, AddProductItem product, IReadOnlyList<IProductGroupModifier> modifiers, IScreen screen)
 		{
+			_logger = logger;
 			_product = product;
 			HostScreen = screen;
 			Modifiers = modifiers.SelectMany(group => group.Items.Select(item => new SelectableModifier { Group = group, Modifier = item })).ToList();
 			AddProductCommand = ReactiveCommand.Create(AddProduct);
+			AddProductCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
 		}
 
 		/// <summary>

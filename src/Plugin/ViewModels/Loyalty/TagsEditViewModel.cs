@@ -4,6 +4,7 @@ using Plugin.App.Models.Configs;
 using Plugin.App.Models.SailPlay;
 using Plugin.Sdk.Services;
 using ReactiveUI;
+using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +28,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			public bool IsChecked { get; set; }
 		}
 
+		private readonly ILogger _logger;
 		private readonly ISailPlayUserService _sailPlayUserService;
 		private readonly string _phone;
 		private readonly string _card;
@@ -43,9 +45,10 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 		public ReactiveCommand<Unit, Unit> CancelCommand { get; }
 
-		public TagsEditViewModel(ISailPlayUserService sailPlayUserService, RemoteConfigurationService<SailPlayPluginConfig> configurationService,
+		public TagsEditViewModel(ILogger logger, ISailPlayUserService sailPlayUserService, RemoteConfigurationService<SailPlayPluginConfig> configurationService,
 			string phone, string card, Action<List<TagModel>> onSaved, IScreen screen)
 		{
+			_logger = logger;
 			_sailPlayUserService = sailPlayUserService;
 			_phone = phone;
 			_card = card;
@@ -65,6 +68,8 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 				CloseWindow();
 			});
 			CancelCommand = ReactiveCommand.Create(CloseWindow);
+			SaveCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
+			CancelCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
 		}
 
 		/// <summary>
