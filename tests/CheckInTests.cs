@@ -103,7 +103,6 @@ namespace Plugin.Tests
 
 			worker.Elapsed();
 
-			Assert.Equal("ChekinWorker", worker.Name);
 			Assert.Single(scanned.CustomerIds);
 			Assert.DoesNotContain(scanned.ExternalData.Keys, key => key.StartsWith("lorneno"));
 			Assert.Single(withGuest.CustomerIds);

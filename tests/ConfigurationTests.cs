@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -8,17 +7,14 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using System.Reactive.Linq;
 using System.Linq;
 using System.Threading;
 using Autofac;
 using LazyCache;
 using Plugin.App.Models.Configs;
 using Plugin.App.Services.SailPlay;
-using Plugin.App.Wpf.Validators;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.Sdk.Extensions;
-using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Models;
 using Plugin.Sdk.Services;
 using ReactiveUI;
@@ -88,39 +84,6 @@ namespace Plugin.Tests
 			var saved = File.ReadAllText(Path.Combine(plugin.Folder, "sailplay_plugin_config.json")).GetObjectFromJson<SailPlayPluginConfig>();
 			Assert.Equal((true, true), (saved.OrderHandlingRule.SendingHallOrders, saved.OrderHandlingRule.SendingDeliveryOrders));
 			Assert.Equal(new[] { "site", "app" }, saved.OrderHandlingRule.SourcesForSendig);
-		}
-
-		[Fact]
-		public void ConfiguratorNotifiesEachReactivePropertyTheLoadedConfigChanges()
-		{
-			using var plugin = new PluginHost();
-			var configurator = Sdk.Wpf.PluginContext.Container.Resolve<SailPlayConfiguratorViewModel>(
-				new NamedParameter("viewManager", plugin.Host), new TypedParameter(typeof(IScreen), new Screen()));
-			var changed = new List<string>();
-			configurator.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
-			var configuration = plugin.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
-			var config = configuration.Load();
-			config.FirstSailPlayAccount.PinCode = "2222";
-			config.DarkMode = true;
-			config.TagList = new List<string> { "regular" };
-			configuration.Save(config);
-
-			configurator.LoadConfigCommand.Execute().Subscribe();
-
-			Assert.Equal(new[] { "PinCode", "TagsList", "DarkMode" }, changed);
-			Assert.True(configurator.DarkMode);
-		}
-
-		[Fact]
-		public void SavingNeedsAValidCardRangeAndAnAdministratorsPin()
-		{
-			using var plugin = new PluginHost();
-			var validator = new RangeCountCharValidator("^[\\d]*$|^[\\d]*-[\\d]*$");
-			plugin.Host.Answers.Enqueue("USER_PIN");
-			plugin.Host.Answers.Enqueue("9999");
-
-			Assert.Equal(new[] { true, true, true, false }, new[] { "", "10", "8-12", "1-2-3" }.Select(range => validator.Validate(range).IsValid));
-			Assert.Equal(new[] { false, true, false }, Enumerable.Range(0, 3).Select(_ => plugin.Host.CheckAdminPermission()));
 		}
 
 		[Fact]

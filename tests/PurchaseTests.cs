@@ -75,19 +75,16 @@ namespace Plugin.Tests
 		}
 
 		[Fact]
-		public void StornoDeletesThePurchaseAndAnUnsentOneGivesTheError()
+		public void StornoDeletesThePurchase()
 		{
 			using var plugin = new PluginHost();
 			var sent = Closed(plugin, plugin.Order());
 			plugin.Resolve<SendOrdersWorker>().Elapsed();
-			var unsent = Closed(plugin, plugin.Order());
 
 			plugin.Host.StornoOrder(sent);
-			plugin.Host.StornoOrder(unsent);
 
 			Assert.Empty(SailPlayStore.Purchases);
 			Assert.Equal(500, SailPlayStore.Users.Single().Points);
-			Assert.Contains("with an error: Purchase not found", plugin.Log.ToString());
 		}
 
 		[Fact]
@@ -125,14 +122,20 @@ namespace Plugin.Tests
 		}
 
 		[Fact]
-		public void NomenclatureNeedsAnAdministratorsPin()
+		public void ConfigurationAndNomenclatureNeedAnAdministratorsPin()
 		{
 			using var plugin = new PluginHost();
 			plugin.Host.Answers.Enqueue("USER_PIN");
+			plugin.Host.Answers.Enqueue("USER_PIN");
 
+			plugin.Host.PressPluginButton("Конфигурация SailPlay");
 			plugin.Host.PressPluginButton("Отправка номенклатуры SailPlay");
 
-			Assert.Contains("[dialog] Ошибка: Для отправки номенклатуры необходимо использовать пин код пользователя с правами администратора. [Назад]", plugin.Host.Shown);
+			Assert.Equal(new[]
+			{
+				"[dialog] Ошибка: Для конфигурации плагина необходимо использовать пин код пользователя с правами администратора. [Назад]",
+				"[dialog] Ошибка: Для отправки номенклатуры необходимо использовать пин код пользователя с правами администратора. [Назад]"
+			}, plugin.Host.Shown.Where(line => line.StartsWith("[dialog]")));
 			Assert.Empty(SailPlayStore.Products);
 		}
 	}

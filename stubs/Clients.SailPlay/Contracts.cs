@@ -20,11 +20,7 @@ namespace Clients.SailPlay.Enums
 		Error = 1
 	}
 
-	public enum Gender
-	{
-		Male = 1,
-		Female = 2
-	}
+	public enum Gender { }
 }
 
 namespace Clients.SailPlay.Params
@@ -144,13 +140,9 @@ namespace Clients.SailPlay.ResponceContent
 {
 	public class CalcPosition
 	{
-		public int Num { get; set; }
-		public string Sku { get; set; }
-		public decimal Quantity { get; set; }
 		/// <summary>The position's price before SailPlay's discount.</summary>
 		public decimal Price { get; set; }
 		public decimal NewPrice { get; set; }
-		public string Coupon { get; set; }
 	}
 
 	public class CalcCart
@@ -168,13 +160,7 @@ namespace Clients.SailPlay.ResponceContent
 		public CalcCart Cart { get; set; }
 	}
 
-	public class PurchaseResponceContent : BaseResponceContent
-	{
-		public string OrderNum { get; set; }
-		public decimal Price { get; set; }
-		public decimal PointsAccrued { get; set; }
-		public decimal PointsSpent { get; set; }
-	}
+	public class PurchaseResponceContent : BaseResponceContent { }
 
 	public class DeletedPurchaseResponceContent : BaseResponceContent { }
 
@@ -183,10 +169,7 @@ namespace Clients.SailPlay.ResponceContent
 		public List<Promocode> Promocodes { get; set; } = new List<Promocode>();
 	}
 
-	public class LoginResponceContent : BaseResponceContent
-	{
-		public string Token { get; set; }
-	}
+	public class LoginResponceContent : BaseResponceContent { }
 
 	public class TagsResponceContent : BaseResponceContent
 	{

@@ -35,7 +35,6 @@ namespace Clients.SailPlay
 	public class StorePurchase : PurchaseHistoryItem
 	{
 		public StoreUser User { get; set; }
-		public List<CalcPosition> Positions { get; set; }
 	}
 
 	public class BasketItem
@@ -94,12 +93,8 @@ namespace Clients.SailPlay
 				.OrderByDescending(p => p.Percent).FirstOrDefault();
 			var positions = cart.Select(p => new CalcPosition
 			{
-				Num = p.Num,
-				Sku = p.Sku,
-				Quantity = p.Quantity,
 				Price = p.Price * p.Quantity,
-				NewPrice = Math.Round(p.Price * p.Quantity * (100 - (best?.Percent ?? 0)) / 100, 2),
-				Coupon = best?.Number
+				NewPrice = Math.Round(p.Price * p.Quantity * (100 - (best?.Percent ?? 0)) / 100, 2)
 			}).ToList();
 			var total = positions.Sum(p => p.NewPrice);
 			return new CalcCart
@@ -167,7 +162,7 @@ namespace Clients.SailPlay
 		public LoginClient(SailPlayConfig sailPlayConfig) : base(sailPlayConfig) { }
 
 		public RestResponse<LoginResponceContent> Login() =>
-			Respond(() => new LoginResponceContent { Token = Guid.NewGuid().ToString("N") });
+			Respond(() => new LoginResponceContent());
 	}
 
 	public class PurchaseClient : SailPlayClient, IPurchaseClient
@@ -197,13 +192,13 @@ namespace Clients.SailPlay
 				var spent = Math.Min(Convert.ToDecimal(parameters.TryGetValue(CreatePurchaseParam.points, out var points) ? points : 0), (decimal)cart.TotalDiscountPointsMaxForUser);
 				var purchase = new StorePurchase
 				{
-					OrderNum = orderNum, Date = DateTime.Now, User = storeUser, Positions = cart.Positions,
+					OrderNum = orderNum, Date = DateTime.Now, User = storeUser,
 					Price = cart.Positions.Sum(p => p.NewPrice) - spent, PointsAccrued = cart.TotalPoints, PointsSpent = spent
 				};
 				SailPlayStore.Purchases.Add(purchase);
 				if (storeUser != null)
 					storeUser.Points += purchase.PointsAccrued - spent;
-				return new PurchaseResponceContent { OrderNum = orderNum, Price = purchase.Price, PointsAccrued = purchase.PointsAccrued, PointsSpent = spent };
+				return new PurchaseResponceContent();
 			});
 
 		public RestResponse<DeletedPurchaseResponceContent> DeletePurchase(string orderNum) =>

@@ -107,7 +107,6 @@ namespace Resto.Front.Api
 	public interface IPaymentProcessor
 	{
 		string PaymentSystemKey { get; }
-		string PaymentSystemName { get; }
 		void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
 	}
 }
@@ -197,9 +196,9 @@ namespace Resto.Front.Api.Data.Organization
 
 namespace Resto.Front.Api.Data.Search
 {
-	public enum SearchType { Exact, Partial }
+	public enum SearchType { Exact }
 
-	public enum ClientFields { CardNumber, Phone, Name }
+	public enum ClientFields { CardNumber, Phone }
 }
 
 namespace Resto.Front.Api.Data.Brd
@@ -213,7 +212,6 @@ namespace Resto.Front.Api.Data.Brd
 	public interface IEmail
 	{
 		string Value { get; }
-		bool IsMain { get; }
 	}
 
 	public interface IClient : INamedEntity
@@ -296,11 +294,11 @@ namespace Resto.Front.Api.Data.Orders
 {
 	public enum OrderStatus { New, Bill, Closed, Deleted }
 
-	public enum OrderItemStatus { Added, PrintedNotCooking, Cooking, Cooked, Served }
+	public enum OrderItemStatus { Added }
 
-	public enum OrderServiceType { Common, DeliveryByCourier, DeliveryPickUp }
+	public enum OrderServiceType { DeliveryByCourier }
 
-	public enum WriteoffType { None, Cafe, Waste }
+	public enum WriteoffType { None }
 
 	public interface IOrderType : INamedEntity
 	{
@@ -314,9 +312,7 @@ namespace Resto.Front.Api.Data.Orders
 
 	public class WriteoffOptions
 	{
-		public IRemovalType RemovalType { get; private set; }
-
-		public static WriteoffOptions Auto(IRemovalType removalType, IUser user) => new WriteoffOptions { RemovalType = removalType };
+		public static WriteoffOptions Auto(IRemovalType removalType, IUser user) => new WriteoffOptions();
 	}
 
 	public interface IOrderGuestItem : INamedEntity { }
@@ -327,14 +323,9 @@ namespace Resto.Front.Api.Data.Orders
 		bool Deleted { get; }
 		decimal Amount { get; }
 		decimal Price { get; }
-		decimal ResultSum { get; }
-		string Comment { get; }
 	}
 
-	public interface IOrderRootItem : IOrderItem
-	{
-		IOrderGuestItem Guest { get; }
-	}
+	public interface IOrderRootItem : IOrderItem { }
 
 	public interface IOrderProductItem : IOrderRootItem, IOrderProductItemStub
 	{

@@ -28,7 +28,6 @@ namespace Resto.Front.Api
 	{
 		public Guid Id { get; set; } = Guid.NewGuid();
 		public string Name { get; set; }
-		public override string ToString() => Name;
 	}
 
 	public class OrderType : Entity, IOrderType
@@ -104,7 +103,6 @@ namespace Resto.Front.Api
 	public class OrderProductItem : Entity, IOrderProductItem
 	{
 		public IProduct Product { get; set; }
-		public IOrderGuestItem Guest { get; set; }
 		public OrderItemStatus Status { get; set; }
 		public bool Deleted { get; set; }
 		public decimal Amount { get; set; }
@@ -171,7 +169,7 @@ namespace Resto.Front.Api
 
 			public IOrderProductItemStub AddOrderProductItem(decimal amount, IProduct product, IOrder order, IOrderGuestItem guest)
 			{
-				var item = new OrderProductItem { Product = product, Amount = amount, Price = product.Price, Guest = guest };
+				var item = new OrderProductItem { Product = product, Amount = amount, Price = product.Price };
 				Changes.Add(_ => Host.Find(order).Items.Add(item));
 				return item;
 			}
@@ -230,7 +228,6 @@ namespace Resto.Front.Api
 		public Queue<string> Answers { get; } = new Queue<string>();
 		/// <summary>Everything the host has shown: messages, popups, printed lines.</summary>
 		public List<string> Shown { get; } = new List<string>();
-		public Action<string> Output { get; set; } = Console.WriteLine;
 		public IReadOnlyCollection<string> PluginMenuButtons => _pluginButtons.Keys;
 		public IReadOnlyCollection<string> OrderScreenButtons => _orderButtons.Keys;
 		public IReadOnlyCollection<string> PaymentSystems => _processors.Keys;
@@ -240,7 +237,7 @@ namespace Resto.Front.Api
 		{
 			lock (Shown)
 				Shown.Add(line);
-			Output(line);
+			Console.WriteLine(line);
 		}
 
 		#region the host's actions
@@ -260,7 +257,7 @@ namespace Resto.Front.Api
 		public OrderProductItem AddProduct(IOrder order, string article, decimal amount = 1)
 		{
 			var product = Products.Single(p => p.Number == article);
-			var item = new OrderProductItem { Product = product, Amount = amount, Price = product.Price, Guest = Find(order).Guests[0] };
+			var item = new OrderProductItem { Product = product, Amount = amount, Price = product.Price };
 			Find(order).Items.Add(item);
 			return item;
 		}
@@ -426,7 +423,7 @@ namespace Resto.Front.Api
 
 		public IReadOnlyList<IClient> SearchClients(ICredentials credentials, string searchString, SearchType searchType, ClientFields searchFields) =>
 			Clients.Where(c => searchFields == ClientFields.CardNumber ? c.CardNumber == searchString
-				: searchFields == ClientFields.Phone ? c.Phones.Any(p => p.Value == searchString) : c.Name == searchString).ToList();
+				: c.Phones.Any(p => p.Value == searchString)).ToList();
 
 		public IClient CreateClient(Guid id, string displayName, List<PhoneDto> phones, string cardNumber, DateTime dateCreated, ICredentials credentials)
 		{
