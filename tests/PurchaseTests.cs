@@ -111,6 +111,9 @@ namespace Plugin.Tests
 			plugin.Host.Products.Add(new Product { Name = "Суп", Number = "2001", Parent = hot });
 			plugin.Host.Products.Add(new Product { Name = "Старый суп", Number = "2002", Parent = hot, IsActive = false });
 			SailPlayStore.Products.Add(new BasketItem { Sku = "1001", Name = "Бургер старый" });
+			SailPlayStore.Offline = true;
+			plugin.Resolve<ISailPlayBasketService>().SendNomenclature();
+			SailPlayStore.Offline = false;
 			plugin.Host.Answers.Enqueue("9999");
 
 			plugin.Host.PressPluginButton("Отправка номенклатуры SailPlay");

@@ -8,6 +8,7 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Models.Configs;
 using Plugin.App.Models.SailPlay;
+using Plugin.App.Services.SailPlay;
 using Plugin.App.Wpf.ViewModels.Loyalty;
 using Plugin.Sdk.Services;
 using Resto.Front.Api;
@@ -35,12 +36,17 @@ namespace Plugin.Tests
 			choice.Promocode = "NONE";
 			choice.ApplyPromocode();
 			choice.Promocode = "SALE10";
+			order.InUse = true;
 			choice.ApplyPromocode();
+			order.InUse = false;
 			var promocodes = Assert.IsType<AnonymousPromocodeViewModel>(plugin.Router.NavigationStack.Last());
 			promocodes.Promocode = "SALE20";
 			promocodes.ApplyPromocode();
 
 			Assert.Equal(new[] { "SALE10", "SALE20" }, promocodes.Coupons);
+			var coupons = (OrderCouponService)plugin.Resolve<IOrderCouponService>();
+			coupons.DeleteCoupon(order, plugin.Host);
+			Assert.Empty(coupons.GetCoupons(order));
 			Assert.Equal(new[] { "[dialog] Ошибка: Гость не найден. [ОК]", "[dialog] Ошибка добавления промокода: Промокод не был найден. [ОК]" },
 				plugin.Host.Shown.Where(line => line.StartsWith("[dialog]")));
 		}

@@ -86,7 +86,7 @@ namespace Plugin.App.Services
             try
             {
                 var clientSettings = _configurationService.Get().FirstSailPlayAccount;
-                var client = new RestClient(clientSettings.Server);
+                using var client = new RestClient(clientSettings.Server);
 
                 var request = new RestRequest("/", Method.Get);
                 var response = client.Execute(request);
@@ -132,7 +132,7 @@ namespace Plugin.App.Services
                     ExecutionTime = DateTimeOffset.UtcNow
                 };
             }
-            else if(!newClientConfigState.IsSuccessStatusCode)
+            else if(!newClientConfigState.IsSuccessStatusCode || newClientConfigState.Data is null)
             {
                 diagnosticItem = new DiagnosticItem
                 {

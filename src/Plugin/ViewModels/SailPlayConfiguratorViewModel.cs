@@ -169,6 +169,7 @@ namespace Plugin.App.Wpf.ViewModels
                         catch (Exception ex)
                         {
                             _logger.Error(ex, ex.Message);
+                            _dialogService.ShowNotification("Ошибка", "Не удалось сохранить настройки: " + ex.Message, "Назад");
                         }
                     }
                     else

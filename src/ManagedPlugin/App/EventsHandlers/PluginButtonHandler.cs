@@ -240,6 +240,8 @@ namespace Plugin.App.EventsHandlers
 		public void Dispose()
 		{
 			_subscription?.Dispose();
+			if (_loyaltyButtonEnabled)
+				_loyaltyButtonSub.Dispose();
 			GC.SuppressFinalize(this);
 		}
 	}

@@ -80,10 +80,10 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			var added = Tags.Where(tag => tag.IsChecked && !_userTags.Contains(tag.Tag.TagValue)).Select(tag => tag.Tag.TagValue).ToList();
 			var removed = Tags.Where(tag => !tag.IsChecked && _userTags.Contains(tag.Tag.TagValue)).Select(tag => tag.Tag.TagValue).ToList();
 
-			if (added.Any())
-				_sailPlayUserService.TryAddTagsToUser(added, _phone, _card);
-			if (removed.Any())
-				_sailPlayUserService.TryRemoveTagsFromUser(removed, _phone, _card);
+			if (added.Any() && !_sailPlayUserService.TryAddTagsToUser(added, _phone, _card))
+				throw new InvalidOperationException($"SailPlay did not add the guest's tags {string.Join(", ", added)}");
+			if (removed.Any() && !_sailPlayUserService.TryRemoveTagsFromUser(removed, _phone, _card))
+				throw new InvalidOperationException($"SailPlay did not remove the guest's tags {string.Join(", ", removed)}");
 
 			_onSaved(Tags.Where(tag => tag.IsChecked).Select(tag => new TagModel { TagValue = tag.Tag.TagValue, TagCategory = TagCategoryName.Manual }).ToList());
 		}

@@ -71,7 +71,6 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             _sailPlayUserService = sailPlayUserService;
             _phone = phone;
             _card = card;
-            _card = string.Empty;
             HostScreen = screen;
             _visibilityChange = visibilityChange;
 
@@ -94,13 +93,13 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             try
             {
                 List<TagModel> tags;
-                if (string.IsNullOrEmpty(Card))
+                if (string.IsNullOrEmpty(_card))
                 {
-                    tags = _sailPlayUserService.GetTagsByPhone(_phone)?.ToList();
+                    tags = _sailPlayUserService.GetTagsByPhone(_phone)?.ToList() ?? new List<TagModel>();
                 }
                 else
                 {
-                    tags = _sailPlayUserService.GetTags(_card)?.ToList();
+                    tags = _sailPlayUserService.GetTags(_card)?.ToList() ?? new List<TagModel>();
                 }
 
                 if (tags.Any())

@@ -114,7 +114,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 		if (quickCheckin!.HasGuest())
 		{
 			if (!TryAddUser(quickCheckin, operationService, order))
-				_operationService.AddErrorMessage("Не удалось получить информацию о госте.");
+				operationService.AddErrorMessage("Не удалось получить информацию о госте.");
 
 			order.SetCheckInByHand(false, operationService, _credentials, _logger);
 

@@ -64,7 +64,7 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
 	{
 		var response = _basketClient.AddProduct(product.Name, product.Number, product.TryGetParent()?.Number);
 
-		if (response.Content!.Contains("already exist"))
+		if (response.Content?.Contains("already exist") == true)
 			_basketClient.EditProduct(product.Name, product.Number, product.TryGetParent()?.Number);
 	}
 }

@@ -51,6 +51,7 @@ namespace Plugin.App.Services.SailPlay
                         true,
                         order,
                         _credentials);
+                    _appCache.Remove(GetCouponCacheKey(order));
                 }
                 catch (EntityAlreadyInUseException)
                 {
@@ -90,7 +91,8 @@ namespace Plugin.App.Services.SailPlay
 
         public void DeleteCoupon(IOrder order, IOperationService operationService)
         {
-            AddCoupon(order, string.Empty, operationService);
+            operationService.AddOrderExternalData(_promocodesKey, new List<string>().ToJson(Formatting.Indented), true, order, _credentials);
+            _appCache.Remove(GetCouponCacheKey(order));
         }
         
         private void AddCouponToLocalCache(string promocodesList, IOrder order)
