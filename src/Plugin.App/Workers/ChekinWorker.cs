@@ -20,8 +20,8 @@ namespace Plugin.App.Workers
     [Precreation]
     public class ChekinWorker : BaseWorker
     {
-        private const string _artickle = "13579024680135790123";
-        private const string _chekinScannedValueKey = "lorneno.iikowaiter.checkinscannedvalue";
+        private const string _article = "13579024680135790123";
+        private const string _checkinScannedValueKey = "lorneno.iikowaiter.checkinscannedvalue";
 
         private readonly string _rangeCountCharCardNumber;
         private readonly ICredentials _credentials;
@@ -62,7 +62,7 @@ namespace Plugin.App.Workers
             {
                 var orders = OperationService.GetOrders(false, true)
                     .Where(o => o.Status < OrderStatus.Bill)
-                    .Where(o => o.Items is not null && !o.Items.GetProducts().Any(p => p.Sku == _artickle));
+                    .Where(o => o.Items is not null && !o.Items.GetProducts().Any(p => p.Sku == _article));
                 TryAddCommentByOrderExternalData(orders);
             }
             catch (Exception ex)
@@ -81,7 +81,7 @@ namespace Plugin.App.Workers
                 foreach (var order in orders)
                 {
                     var orderWithExternalData = OperationService.GetOrderById(order.Id); 
-                    var scanData = OperationService.TryGetOrderExternalDataByKey(orderWithExternalData, _chekinScannedValueKey);
+                    var scanData = OperationService.TryGetOrderExternalDataByKey(orderWithExternalData, _checkinScannedValueKey);
                     var user = default(Clients.SailPlay.Models.UserData);
 
                     if (!string.IsNullOrEmpty(scanData))
@@ -105,7 +105,7 @@ namespace Plugin.App.Workers
                             {
                                 _orderUserService.AddUser(orderWithExternalData, user, OperationService);
                                 orderWithExternalData = OperationService.GetOrderById(orderWithExternalData.Id);
-                                OperationService.DeleteOrderExternalData(_chekinScannedValueKey, orderWithExternalData, _credentials);
+                                OperationService.DeleteOrderExternalData(_checkinScannedValueKey, orderWithExternalData, _credentials);
                             }
                             result = true;
                         }

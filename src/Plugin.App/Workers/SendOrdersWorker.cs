@@ -112,9 +112,9 @@ namespace Plugin.App.Workers
             {
                 return sentOrAdded;
             }
-            else if (bool.TryParse(_operationService.TryGetOrderExternalDataByKey(order, "CheckSent"), out var sentOrAdded2))
+            else if (bool.TryParse(_operationService.TryGetOrderExternalDataByKey(order, "CheckSent"), out var sentUnderOldKey))
             {
-                return sentOrAdded2;
+                return sentUnderOldKey;
             }
             else if (_appCache.TryGetValue(GetSentKey(order.Id), out bool sent))
             {
@@ -139,9 +139,9 @@ namespace Plugin.App.Workers
                     _operationService.AddOrderExternalData(GetSentKey(order.Id), true.ToString(), false, order, _credentials);
                 }
             }
-            catch (EntityAlreadyInUseException tooManyTriesException)
+            catch (EntityAlreadyInUseException inUseException)
             {
-                Logger.Information("Failed to mark order [{OrderNumber}] as sent, the information will be written to the local cache. {ErMsg}", order.Number, tooManyTriesException.Message);
+                Logger.Information("Failed to mark order [{OrderNumber}] as sent, the information will be written to the local cache. {ErMsg}", order.Number, inUseException.Message);
 
                 _appCache.Add(GetSentKey(order.Id), true);
             }

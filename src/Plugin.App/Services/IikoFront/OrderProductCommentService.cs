@@ -21,7 +21,7 @@ namespace Plugin.App.Services.IikoFront
         /// <summary>
         /// ArtNumber
         /// </summary>
-        private const string _artickle = "13579024680135790123";
+        private const string _article = "13579024680135790123";
 
         /// <summary>
         /// Service of product
@@ -68,16 +68,14 @@ namespace Plugin.App.Services.IikoFront
             try
             {
                 //Get product
-                var product = _productService.GetProductByIdentifier(_artickle);
+                var product = _productService.GetProductByIdentifier(_article);
                 //Если товара нет в номенклатуре
                 //Или товар уже добавлен к заказу
                 if (product is null ||
-                    order.Items.GetProducts().Any(item => item.Sku == _artickle))
+                    order.Items.GetProducts().Any(item => item.Sku == _article))
                 {
                     return;
                 }
-
-                string splitter = ",";
 
                 //Check user phone
                 var tags = string.IsNullOrEmpty(userData.Phone) ?
@@ -85,7 +83,7 @@ namespace Plugin.App.Services.IikoFront
                     _sailPlayUserService.GetTagsByPhone(userData.Phone)?.Select(x => x.TagValue);
 
                 //Если user tags нет
-                var comment = string.Join(splitter, tags);
+                var comment = string.Join(",", tags);
                 if (string.IsNullOrEmpty(comment))
                 {
                     return;
@@ -101,7 +99,7 @@ namespace Plugin.App.Services.IikoFront
                 var session = operationService.CreateEditSession();
 
                 //Add product
-                var product1 = session.AddOrderProductItem(
+                var commentItem = session.AddOrderProductItem(
                     amount: 1,
                     product: product,
                     order: order,
@@ -111,7 +109,7 @@ namespace Plugin.App.Services.IikoFront
                 session.ChangeOrderItemComment(
                     comment: comment,
                     order: order,
-                    item: product1);
+                    item: commentItem);
 
                 //SubmitChanges
                 operationService.SubmitChanges(_credentials, session);
@@ -133,7 +131,7 @@ namespace Plugin.App.Services.IikoFront
             {
                 //Get product about user
                 var findItem = order.Items.OfType<IOrderProductItem>()
-                    .FirstOrDefault(x => x.Product?.Number == _artickle);
+                    .FirstOrDefault(x => x.Product?.Number == _article);
 
                 if (findItem is null || findItem.Deleted)
                 {
@@ -150,7 +148,7 @@ namespace Plugin.App.Services.IikoFront
                         .OfType<IOrderRootItem>()
                         .Where(item =>
                             item is IOrderProductItem orderProduct &&
-                            orderProduct.Product?.Number == _artickle)
+                            orderProduct.Product?.Number == _article)
                         .ToList();
 
                     var removalType = operationService.GetActiveRemovalTypes()

@@ -154,20 +154,20 @@ namespace Plugin.App.Services.IikoFront
 
                 if (!string.IsNullOrWhiteSpace(phone))
                 {
-                    var userData2 = _userSailPlayService.GetUserDataByPhone(phone);
-                    if (!(userData2 is null))
+                    var userData = _userSailPlayService.GetUserDataByPhone(phone);
+                    if (!(userData is null))
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
 
-                    return userData2;
+                    return userData;
                 }
 
                 if (!string.IsNullOrWhiteSpace(card))
                 {
-                    var userData2 = _userSailPlayService.GetUserData(card);
-                    if (!(userData2 is null))
+                    var userData = _userSailPlayService.GetUserData(card);
+                    if (!(userData is null))
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
 
-                    return userData2;
+                    return userData;
                 }
 
                 return null;

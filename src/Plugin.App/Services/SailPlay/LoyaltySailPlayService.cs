@@ -39,7 +39,7 @@ namespace Plugin.App.Services.SailPlay
         private readonly ICredentials _credentials;
         private readonly IPromocodeClient _promocodeClient;
         private readonly IOrderPaymentService _paymentService;
-        private readonly IOrderUserService _orderService;
+        private readonly IOrderUserService _orderUserService;
         private readonly IOperationService _operationService;
         private readonly IPurchaseClient _purchaseClient;
         private readonly ISailPlayAttributesService _attributesService;
@@ -56,7 +56,7 @@ namespace Plugin.App.Services.SailPlay
             ICredentials credentials,
             IPromocodeClient promocodeClient,
             IOrderPaymentService paymentService,
-            IOrderUserService orderService,
+            IOrderUserService orderUserService,
             IOperationService operationService,
             IPurchaseClient purchaseClient,
             ISailPlayAttributesService attributesService,
@@ -68,7 +68,7 @@ namespace Plugin.App.Services.SailPlay
             _credentials = credentials;
             _promocodeClient = promocodeClient;
             _paymentService = paymentService;
-            _orderService = orderService;
+            _orderUserService = orderUserService;
             _operationService = operationService;
             _purchaseClient = purchaseClient;
             _attributesService = attributesService;
@@ -102,9 +102,9 @@ namespace Plugin.App.Services.SailPlay
 
             if (_paymentService.GetDiscountCount(order) > decimal.Zero)
             {
-                var pointsType = _paymentService.GetDiscountPaymentType();
+                var discountType = _paymentService.GetDiscountPaymentType();
 
-                var discountPayment = order.Payments.First(item => item.Type.Id == pointsType.Id);
+                var discountPayment = order.Payments.First(item => item.Type.Id == discountType.Id);
 
                 operationService.DeletePaymentItem(discountPayment, order, _credentials);
             }
@@ -283,8 +283,8 @@ namespace Plugin.App.Services.SailPlay
                     {CalcParam.Coupons, _orderCouponService.GetCoupons(order).ToArray()},
                     {CalcParam.Attributes, _attributesService.GetOrderAttributes(order)},
                 };
-                var phone = _orderService.GetUserPhone(order);
-                var card = _orderService.GetUserCard(order);
+                var phone = _orderUserService.GetUserPhone(order);
+                var card = _orderUserService.GetUserCard(order);
                 if (!string.IsNullOrWhiteSpace(card))
                 {
                     parameters.Add(CalcParam.ClientCard, card);
@@ -426,8 +426,8 @@ namespace Plugin.App.Services.SailPlay
                 { CreatePurchaseParam.Debug, 1 },
                 { CreatePurchaseParam.Attributes, _attributesService.GetOrderAttributes(order) },
             };
-            var phone = _orderService.GetUserPhone(order);
-            var card = _orderService.GetUserCard(order);
+            var phone = _orderUserService.GetUserPhone(order);
+            var card = _orderUserService.GetUserCard(order);
             KeyValuePair<UserIdParam, object> clientInfo;
             if (!string.IsNullOrWhiteSpace(card))
             {
@@ -508,8 +508,8 @@ namespace Plugin.App.Services.SailPlay
 
         private string GetCalcCacheKey(IOrder order)
         {
-            var phone = _orderService.GetUserPhone(order);
-            var card = _orderService.GetUserCard(order);
+            var phone = _orderUserService.GetUserPhone(order);
+            var card = _orderUserService.GetUserCard(order);
             return $"GetCalc {order.Id} {phone} {card} {order.FullSum} ({string.Join(",", _orderCouponService.GetCoupons(order).ToArray())})";
         }
 

@@ -30,13 +30,11 @@ namespace Plugin.App.Wpf.Controls
             _view = view;
 
             AddProductCommand = ReactiveCommand.CreateFromObservable(AddProduct);
-            var disposables = new CompositeDisposable();
+            _disposables = new CompositeDisposable();
 
-            disposables.Add(AddProductCommand.ThrownExceptions.Subscribe(ex =>
+            _disposables.Add(AddProductCommand.ThrownExceptions.Subscribe(ex =>
             {
             }));
-
-            _disposables = disposables;
         }
 
         [Reactive]

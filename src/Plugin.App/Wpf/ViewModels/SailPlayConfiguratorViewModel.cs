@@ -185,9 +185,9 @@ namespace Plugin.App.Wpf.ViewModels
                     _dialogService.ShowNotification("Ошибка", "Не корректно указана настройка количества символов для номера карты " + RangeCountCharCardNumber + ", допустимы только цифры, диапозон указываеться через '-'", "Назад");
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _logger.Error(ex2, ex2.Message);
+                _logger.Error(ex, ex.Message);
             }
         }
 
