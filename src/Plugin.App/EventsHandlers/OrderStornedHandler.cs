@@ -5,6 +5,8 @@ using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Wpf;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Security;
 using Serilog;
 using System.Reactive.Disposables;
 
@@ -29,7 +31,7 @@ namespace Plugin.App.EventsHandlers
 
 		public ILoyaltySailPlayService LoyaltyService => PluginContext.Container.Resolve<ILoyaltySailPlayService>();
 		
-		private void OnOrderStorned((Resto.Front.Api.Data.Orders.IOrder, Guid, Resto.Front.Api.Data.Security.IUser) arg)
+		private void OnOrderStorned((IOrder, Guid, IUser) arg)
 		{
 			try
 			{

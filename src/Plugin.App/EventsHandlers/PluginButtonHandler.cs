@@ -2,6 +2,7 @@ using System;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Threading.Tasks;
 using Autofac;
 using Plugin.App.Interfaces;
 using Plugin.Sdk.Extensions;
@@ -13,6 +14,8 @@ using Plugin.Sdk.Wpf.Interfaces;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization;
+using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 using Serilog;
 using TerminalService.Sdk;
@@ -129,7 +132,7 @@ namespace Plugin.App.EventsHandlers
 			}
 		}
 
-		private void OnNavigatingToPaymentScreen((IOrder, Resto.Front.Api.Data.Organization.IPointOfSale, IOperationService, IViewManager, Resto.Front.Api.OperationContexts.INavigatingToPaymentScreenOperationContext) arg)
+		private void OnNavigatingToPaymentScreen((IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext) arg)
 		{
 			try
 			{
@@ -159,7 +162,7 @@ namespace Plugin.App.EventsHandlers
 					}
 				}
 				
-				Policy.HandleInner<TimeoutException>().WaitAndRetry(25, item => TimeSpan.FromSeconds(0), (exception, timeSpan, retryNumber, context) => {}).Execute(() =>
+				Policy.HandleInner<TimeoutException>().WaitAndRetry(25, item => TimeSpan.Zero, (exception, timeSpan, retryNumber, context) => {}).Execute(() =>
 				{
 					try
 					{
@@ -209,7 +212,7 @@ namespace Plugin.App.EventsHandlers
 			{
 				if (arg.viewManager.CheckAdminPermission())
 				{
-					System.Threading.Tasks.Task.Run(() =>
+					Task.Run(() =>
 					{
 						try
 						{

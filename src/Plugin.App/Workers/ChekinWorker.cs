@@ -1,5 +1,7 @@
 using Autofac;
 using Awesome.Worker.Base;
+using Clients.SailPlay.Enums;
+using Clients.SailPlay.Models;
 using Plugin.App.Extensions.SailPlay;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
@@ -82,7 +84,7 @@ namespace Plugin.App.Workers
                 {
                     var orderWithExternalData = OperationService.GetOrderById(order.Id); 
                     var scanData = OperationService.TryGetOrderExternalDataByKey(orderWithExternalData, _checkinScannedValueKey);
-                    var user = default(Clients.SailPlay.Models.UserData);
+                    UserData user = null;
 
                     if (!string.IsNullOrEmpty(scanData))
                     {
@@ -95,7 +97,7 @@ namespace Plugin.App.Workers
                             user = _sailPlayUserService.GetUserData(scanData);
                         } 
                         else continue;
-                        if (user is not null && (user is not null && user.Status == Clients.SailPlay.Enums.ResponceStatus.Success))
+                        if (user is not null && user.Status == ResponceStatus.Success)
                         {
                             if (user == _orderUserService.GetUserData(orderWithExternalData, false))
                             {

@@ -110,7 +110,7 @@ namespace Plugin.App.Services.IikoFront
             //Get user guid
             var clientId = order.CustomerIds.FirstOrDefault();
 
-            return !(clientId == default(Guid));
+            return clientId != default(Guid);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace Plugin.App.Services.IikoFront
                 if (!string.IsNullOrWhiteSpace(phone))
                 {
                     var userData = _userSailPlayService.GetUserDataByPhone(phone);
-                    if (!(userData is null))
+                    if (userData is not null)
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
 
                     return userData;
@@ -164,7 +164,7 @@ namespace Plugin.App.Services.IikoFront
                 if (!string.IsNullOrWhiteSpace(card))
                 {
                     var userData = _userSailPlayService.GetUserData(card);
-                    if (!(userData is null))
+                    if (userData is not null)
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
 
                     return userData;

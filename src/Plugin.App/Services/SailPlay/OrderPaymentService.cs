@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using Plugin.App.Interfaces;
+using Plugin.App.Processors;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
@@ -18,13 +20,13 @@ namespace Plugin.App.Services.SailPlay
         public IPaymentType GetDiscountPaymentType()
         {
             return _operationService.GetPaymentTypes()
-                .FirstOrDefault(item => _operationService.GetPaymentSystemKey(item) == "sp_discount");
+                .FirstOrDefault(item => _operationService.GetPaymentSystemKey(item) == DiscountProcessor.DiscountSystemKey);
         }
 
         public IPaymentType GetPointPaymentType()
         {
             var pointPaymentType = _operationService.GetPaymentTypes()
-                .FirstOrDefault(i => i.Name.Equals("SailPlay", System.StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(i => i.Name.Equals("SailPlay", StringComparison.OrdinalIgnoreCase));
 
             if (pointPaymentType == null)
             {
@@ -33,7 +35,7 @@ namespace Plugin.App.Services.SailPlay
                     pointPaymentType = _operationService.GetPaymentTypes()
                         .SingleOrDefault(item => _operationService.GetPaymentSystemKey(item) == "sp_points");
                 }
-                catch (System.InvalidOperationException e)
+                catch (InvalidOperationException e)
                 {
                     pointPaymentType = null;
                     Serilog.Log.Information(

@@ -1,8 +1,8 @@
 using System;
-using System.Linq;
 using System.Reactive.Disposables;
 using Clients.SailPlay.Base;
 using Clients.SailPlay.Enums;
+using Clients.SailPlay.Models;
 using Newtonsoft.Json;
 using Plugin.App.Enums;
 using Plugin.App.Extensions;
@@ -12,7 +12,11 @@ using Plugin.App.Models.SailPlay;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Wpf.Interfaces;
 using ReactiveUI;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Exceptions;
+using Resto.Front.Api.UI;
 using Serilog;
 using WindowOptions = Plugin.App.Models.WindowOptions;
 
@@ -26,14 +30,14 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 	private readonly IViewService _viewService;
 	private readonly ISailPlayUserService _sailPlayUserService;
 	private readonly IOrderUserService _orderUserService;
-	private readonly Resto.Front.Api.IOperationService _operationService;
+	private readonly IOperationService _operationService;
 	private readonly IValidateService _validateService;
 	private readonly ILoyaltySailPlayService _loyaltyService;
 	private readonly IOrderCouponService _couponService;
 
 	private readonly IDialogService _dialogService;
 
-	private readonly Resto.Front.Api.INotificationService _notificationService;
+	private readonly INotificationService _notificationService;
 	private readonly ICredentials _credentials;
 
 	private readonly ILogger _logger;
@@ -43,12 +47,12 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 	public QuickCheckinService(IViewService viewService,
 							   ISailPlayUserService sailPlayUserService,
 							   IOrderUserService orderUserService,
-							   Resto.Front.Api.IOperationService operationService,
+							   IOperationService operationService,
 							   IValidateService validateService,
 							   ILoyaltySailPlayService loyaltyService,
 							   IOrderCouponService couponService,
 							   IDialogService dialogService,
-							   Resto.Front.Api.INotificationService notificationService,
+							   INotificationService notificationService,
 							   ICredentials credentials,
 							   ILogger logger)
 	{
@@ -77,7 +81,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 	{
 		try
 		{
-			scanValue = scanValue.Remove(0, "s_p:".Count());
+			scanValue = scanValue.Remove(0, "s_p:".Length);
 
 			_logger.Information("QuickCheckin QR scanned: {@QR}", scanValue);
 
@@ -91,7 +95,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 	}
 
 	/// <inheritdoc />
-	public bool TryHandleAndNavigate(string scanValue, Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.IOperationService? operationService = default, IScreen? screen = default)
+	public bool TryHandleAndNavigate(string scanValue, IOrder order, IViewManager viewManager, IOperationService? operationService = default, IScreen? screen = default)
 	{
 		if (!_validateService.QuickCheckin(scanValue))
 			return default;
@@ -99,7 +103,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 		return HandleAndNavigate(scanValue, order, viewManager, operationService, screen);
 	}
 
-	private bool HandleAndNavigate(string scanValue, Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.IOperationService? operationService = default, IScreen? screen = default)
+	private bool HandleAndNavigate(string scanValue, IOrder order, IViewManager viewManager, IOperationService? operationService = default, IScreen? screen = default)
 	{
 		operationService ??= _operationService;
 
@@ -111,14 +115,14 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 			return default;
 		}
 
-		if (quickCheckin!.HasGuest())
+		if (quickCheckin.HasGuest())
 		{
 			if (!TryAddUser(quickCheckin, operationService, order))
 				operationService.AddErrorMessage("Не удалось получить информацию о госте.");
 
 			order.SetCheckInByHand(false, operationService, _credentials, _logger);
 
-			if (quickCheckin!.HasPromocode())
+			if (quickCheckin.HasPromocode())
 			{
 				TryApplyPromocode(quickCheckin.Promocode, order, quickCheckin.GuestInfo.PhoneNumber);
 			}
@@ -128,7 +132,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 			return true;
 		}
 
-		if (quickCheckin!.HasPromocode())
+		if (quickCheckin.HasPromocode())
 		{
 			if (TryApplyPromocode(quickCheckin.Promocode, order))
 			{
@@ -144,7 +148,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 		return default;
 	}
 
-	private bool OnBarcodeScanned((string Barcode, Resto.Front.Api.Data.Orders.IOrder Order, Resto.Front.Api.IOperationService OperationService, Resto.Front.Api.UI.IViewManager ViewManager) arg)
+	private bool OnBarcodeScanned((string Barcode, IOrder Order, IOperationService OperationService, IViewManager ViewManager) arg)
 	{
 		try
 		{
@@ -159,9 +163,9 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 		return default;
 	}
 
-	private bool TryAddUser(QuickCheckinData quickCheckin, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.Data.Orders.IOrder order)
+	private bool TryAddUser(QuickCheckinData quickCheckin, IOperationService operationService, IOrder order)
 	{
-		Clients.SailPlay.Models.UserData? userData;
+		UserData? userData;
 
 		if (!string.IsNullOrEmpty(quickCheckin.GuestInfo.PhoneNumber))
 			userData = _sailPlayUserService.GetUserDataByPhone(quickCheckin.GuestInfo.PhoneNumber);
@@ -177,7 +181,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 		return default;
 	}
 
-	private bool TryApplyPromocode(string promocode, Resto.Front.Api.Data.Orders.IOrder order, string? phone = default)
+	private bool TryApplyPromocode(string promocode, IOrder order, string? phone = default)
 	{
 		try
 		{
@@ -190,7 +194,7 @@ public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 					order = _operationService.GetOrderById(order.Id);
 					_couponService.AddCoupon(order, promocode, _operationService);
 				}
-				catch (Resto.Front.Api.Exceptions.EntityAlreadyInUseException) { }
+				catch (EntityAlreadyInUseException) { }
 
 				return true;
 			}

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Exceptions;
 using Serilog;
-
-
-
 
 namespace Plugin.App.Services.SailPlay;
 
@@ -15,32 +15,31 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 {
 	private readonly ILogger _logger;
 	private readonly IOrderPaymentService _paymentService;
-	private readonly Resto.Front.Api.IOperationService _operationService;
+	private readonly IOperationService _operationService;
 
 	public SailPlayAttributesService(
 		ILogger logger,
 		IOrderPaymentService paymentService,
-		Resto.Front.Api.IOperationService operationService)
+		IOperationService operationService)
 	{
 		_logger = logger;
 		_paymentService = paymentService;
 		_operationService = operationService;
 	}
 
-	public OrderAttributes GetOrderAttributes(Resto.Front.Api.Data.Orders.IOrder order)
+	public OrderAttributes GetOrderAttributes(IOrder order)
 	{
-		if (order.Status >= Resto.Front.Api.Data.Orders.OrderStatus.Closed)
+		if (order.Status >= OrderStatus.Closed)
 			return GetClosedOrderAttributes(order);
 
 		return GetOpenOrderAttributes(order);
 	}
 
-	private OrderAttributes GetClosedOrderAttributes(Resto.Front.Api.Data.Orders.IOrder order)
+	private OrderAttributes GetClosedOrderAttributes(IOrder order)
 	{
-		if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder deliveryOrder)
+		if (order is IDeliveryOrder deliveryOrder)
 		{
 			return new OrderAttributes
-
 			{
 				PaymentMethod = PaymentMethod(deliveryOrder),
 				DeliveryType = deliveryOrder.OrderType?.OrderServiceType.ToString() ?? "Delivery",
@@ -60,8 +59,8 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 				ExternalDiscount = GetExternalDiscount(order),
 				ExternalDiscountPayment = GetExternalDiscountPayment(order),
 
-				PluginVersion = "1.1.1.22",
-				OrderStatus = Enum.GetName(typeof(Resto.Front.Api.Data.Orders.OrderStatus), deliveryOrder.Status),
+				PluginVersion = GeneralConstantsService.Version,
+				OrderStatus = Enum.GetName(typeof(OrderStatus), deliveryOrder.Status),
 				RestaurantName = _operationService.GetHostRestaurant().Name,
 
 				TerminalGroupName = _operationService.GetHostTerminalsGroup().Name,
@@ -72,7 +71,6 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 		}
 
 		return new OrderAttributes
-
 		{
 			PaymentMethod = PaymentMethod(order),
 			DeliveryType = "Common",
@@ -92,8 +90,8 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 			ExternalDiscount = GetExternalDiscount(order),
 			ExternalDiscountPayment = GetExternalDiscountPayment(order),
 
-			PluginVersion = "1.1.1.22",
-			OrderStatus = Enum.GetName(typeof(Resto.Front.Api.Data.Orders.OrderStatus), order.Status),
+			PluginVersion = GeneralConstantsService.Version,
+			OrderStatus = Enum.GetName(typeof(OrderStatus), order.Status),
 			RestaurantName = _operationService.GetHostRestaurant().Name,
 
 			TerminalGroupName = _operationService.GetHostTerminalsGroup().Name,
@@ -103,9 +101,9 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 		};
 	}
 
-	private OrderAttributes GetOpenOrderAttributes(Resto.Front.Api.Data.Orders.IOrder order)
+	private OrderAttributes GetOpenOrderAttributes(IOrder order)
 	{
-		if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder deliveryOrder)
+		if (order is IDeliveryOrder deliveryOrder)
 		{
 			return new OrderAttributes
 			{
@@ -121,7 +119,7 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 
 				WriteOff = true,
 
-				OrderStatus = Enum.GetName(typeof(Resto.Front.Api.Data.Orders.OrderStatus), deliveryOrder.Status),
+				OrderStatus = Enum.GetName(typeof(OrderStatus), deliveryOrder.Status),
 
 				CheckInByHand = GetCheckInByHand(order)
 			};
@@ -141,12 +139,12 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 			Source = default,
 
 			WriteOff = true,
-			OrderStatus = Enum.GetName(typeof(Resto.Front.Api.Data.Orders.OrderStatus), order.Status),
+			OrderStatus = Enum.GetName(typeof(OrderStatus), order.Status),
 			CheckInByHand = GetCheckInByHand(order)
 		};
 	}
 
-	private bool? GetCheckInByHand(Resto.Front.Api.Data.Orders.IOrder order)
+	private bool? GetCheckInByHand(IOrder order)
 	{
 		var checkInByHand = order.GetCheckInByHand(_operationService);
 
@@ -160,7 +158,7 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 
 		try
 		{
-			var _ = _operationService.GetClientById(clientId);
+			_ = _operationService.GetClientById(clientId);
 		}
 		catch (EntityNotFoundException)
 		{
@@ -170,19 +168,19 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 		return true;
 	}
 
-	private decimal? GetExternalDiscountPayment(Resto.Front.Api.Data.Orders.IOrder order)
+	private decimal? GetExternalDiscountPayment(IOrder order)
 	{
-		if (order.Status != Resto.Front.Api.Data.Orders.OrderStatus.Closed)
+		if (order.Status != OrderStatus.Closed)
 			return default;
 
-		var totalSummary = (decimal)default;
+		var totalSummary = decimal.Zero;
 
 		foreach (var payment in order.Payments)
 		{
-			if (payment.AdditionalData is Resto.Front.Api.Data.Payments.IikoCard51PaymentItemAdditionalData)
+			if (payment.AdditionalData is IikoCard51PaymentItemAdditionalData)
 				totalSummary += payment.Sum;
 
-			if (payment.AdditionalData is Resto.Front.Api.Data.Payments.WriteoffPaymentItemAdditionalData)
+			if (payment.AdditionalData is WriteoffPaymentItemAdditionalData)
 				totalSummary += payment.Sum;
 		}
 
@@ -192,9 +190,9 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 		return totalSummary;
 	}
 
-	private decimal? GetExternalDiscount(Resto.Front.Api.Data.Orders.IOrder order)
+	private decimal? GetExternalDiscount(IOrder order)
 	{
-		if (order.Status != Resto.Front.Api.Data.Orders.OrderStatus.Closed)
+		if (order.Status != OrderStatus.Closed)
 			return default;
 
 		var totalSummary = order.AppliedDiscounts?.Sum(x => x.DiscountSum);
@@ -205,11 +203,11 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 		return totalSummary;
 	}
 
-	private string? GetSourceValue(Resto.Front.Api.Data.Orders.IOrder order)
+	private string? GetSourceValue(IOrder order)
 	{
 		try
 		{
-			if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder deliveryOrder)
+			if (order is IDeliveryOrder deliveryOrder)
 			{
 				return deliveryOrder?.OriginName;
 			}
@@ -222,7 +220,7 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 		return default;
 	}
 
-	private string PaymentMethod(Resto.Front.Api.Data.Orders.IOrder order)
+	private string PaymentMethod(IOrder order)
 	{
 		try
 		{
@@ -235,7 +233,7 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 			var discountPaymentType = _paymentService.GetDiscountPaymentType();
 			var pointsPaymentType = _paymentService.GetPointPaymentType();
 
-			var paymentTypeKinds = new List<Resto.Front.Api.Data.Payments.PaymentTypeKind>();
+			var paymentTypeKinds = new List<PaymentTypeKind>();
 
 			if (order.Payments.Any())
 			{
@@ -254,16 +252,16 @@ public sealed class SailPlayAttributesService : ISailPlayAttributesService
 			{
 				return paymentTypeKinds!.First() switch
 				{
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Unknown => "unknown",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Cash => "cash",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Card => "card_offline",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Credit => "credit",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Writeoff => "writeoff",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Voucher => "voucher",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.External => "external",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.SmartSale => "smart_sale",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.Sberbank => "sberbank",
-					Resto.Front.Api.Data.Payments.PaymentTypeKind.TrPos => "trpos",
+					PaymentTypeKind.Unknown => "unknown",
+					PaymentTypeKind.Cash => "cash",
+					PaymentTypeKind.Card => "card_offline",
+					PaymentTypeKind.Credit => "credit",
+					PaymentTypeKind.Writeoff => "writeoff",
+					PaymentTypeKind.Voucher => "voucher",
+					PaymentTypeKind.External => "external",
+					PaymentTypeKind.SmartSale => "smart_sale",
+					PaymentTypeKind.Sberbank => "sberbank",
+					PaymentTypeKind.TrPos => "trpos",
 					_ => "unknown",
 				};
 			}

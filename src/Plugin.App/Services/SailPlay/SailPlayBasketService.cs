@@ -7,17 +7,18 @@ using ReactiveUI;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Exceptions;
 using RestSharp;
+using Resto.Front.Api;
 
 namespace Plugin.App.Services.SailPlay;
 
 /// <inheritdoc cref="ISailPlayBasketService"/>
 public sealed class SailPlayBasketService : ISailPlayBasketService
 {
-	private readonly Resto.Front.Api.IOperationService _operationService;
+	private readonly IOperationService _operationService;
 	private readonly IBasketClient _basketClient;
 
 	/// <inheritdoc cref="ISailPlayBasketService"/>
-	public SailPlayBasketService(Resto.Front.Api.IOperationService operationService, IBasketClient basketClient)
+	public SailPlayBasketService(IOperationService operationService, IBasketClient basketClient)
 	{
 		_operationService = operationService;
 		_basketClient = basketClient;
@@ -48,7 +49,7 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
 						 SendProduct);
 	}
 
-	private void RecursiveSendProductGroup(Resto.Front.Api.Data.Assortment.IProductGroup? parent)
+	private void RecursiveSendProductGroup(IProductGroup? parent)
 	{
 		_basketClient.AddCategory(parent!.Name, parent.Number, parent.TryGetParent()?.Number);
 
@@ -60,7 +61,7 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
 								  .ForEach(RecursiveSendProductGroup);
 	}
 
-	private void SendProduct(Resto.Front.Api.Data.Assortment.IProduct product)
+	private void SendProduct(IProduct product)
 	{
 		var response = _basketClient.AddProduct(product.Name, product.Number, product.TryGetParent()?.Number);
 

@@ -7,9 +7,6 @@ using Plugin.Sdk.Models;
 using Serilog;
 using TerminalService.Sdk.Interfaces;
 
-
-
-
 namespace Plugin.App.Services.SailPlay;
 
 [Obsolete("Не использовать, создан для работы со старым конфигом.")]

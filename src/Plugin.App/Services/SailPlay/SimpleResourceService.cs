@@ -3,9 +3,6 @@ using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.Services;
 
-
-
-
 namespace Plugin.App.Services.SailPlay;
 
 /// <inheritdoc />

@@ -1,5 +1,6 @@
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Services;
+using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api.UI;
@@ -7,7 +8,6 @@ using Serilog;
 using System;
 using System.Linq;
 using System.Reactive;
-using System.Windows;
 
 namespace Plugin.App.Wpf.ViewModels
 {
@@ -82,7 +82,7 @@ namespace Plugin.App.Wpf.ViewModels
 
 		private void CloseWindow()
 		{
-			((Window)(HostScreen as Plugin.Sdk.Wpf.ViewModels.AppRouterScreen).View).Close();
+			(HostScreen as AppRouterScreen).View.Close();
 		}
 	}
 }

@@ -4,6 +4,7 @@ using Plugin.App.Wpf.Validators;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Wpf.Interfaces;
+using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api.UI;
@@ -15,7 +16,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Threading;
 
 namespace Plugin.App.Wpf.ViewModels
@@ -68,7 +68,7 @@ namespace Plugin.App.Wpf.ViewModels
         [Reactive]
         public bool HideLoyaltyButton { get; set; }
 
-        public Dispatcher Dispatcher => ((DispatcherObject)(HostScreen as Plugin.Sdk.Wpf.ViewModels.AppRouterScreen).View).Dispatcher;
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
 
         public string UrlPathSegment { get; } = "SailPlayConfiguratorView";
 
@@ -86,7 +86,7 @@ namespace Plugin.App.Wpf.ViewModels
         {
             get
             {
-                return ReactiveCommand.Create((Action)((Window)(HostScreen as Plugin.Sdk.Wpf.ViewModels.AppRouterScreen).View).Close);
+                return ReactiveCommand.Create((HostScreen as AppRouterScreen).View.Close);
             }
         }
 
@@ -94,10 +94,10 @@ namespace Plugin.App.Wpf.ViewModels
         {
             return Observable.Start(delegate
             {
-                Dispatcher.Invoke((Action)delegate
+                Dispatcher.Invoke(delegate
                 {
                     _dialogService.ShowDialog<OrderSendParametersViewModel>(Plugin.Sdk.Wpf.Enums.ProcessAttachingType.AsynchronousWithClosingLogic, null, new NamedParameter("viewManager", ViewManager));
-                    SailPlayPluginConfig sailPlayPluginConfig = _configurationService.Get();
+                    var sailPlayPluginConfig = _configurationService.Get();
                     _config.OrderHandlingRule.SendingHallOrders = sailPlayPluginConfig.OrderHandlingRule.SendingHallOrders;
                     _config.OrderHandlingRule.SendingDeliveryOrders = sailPlayPluginConfig.OrderHandlingRule.SendingDeliveryOrders;
                     _config.OrderHandlingRule.SendingDeliveryWithoutSource = sailPlayPluginConfig.OrderHandlingRule.SendingDeliveryWithoutSource;
@@ -163,7 +163,7 @@ namespace Plugin.App.Wpf.ViewModels
                             _dialogService.ShowNotification("Настройка завершена успешно".ToUpper(), "Теперь вы можете использовать возможности системы лояльности SailPlay на iiko", "хорошо".ToUpper());
                             Dispatcher.Invoke(delegate
                             {
-                                ((Window)(HostScreen as Plugin.Sdk.Wpf.ViewModels.AppRouterScreen).View).Close();
+                                (HostScreen as AppRouterScreen).View.Close();
                             });
                         }
                         catch (Exception ex)
@@ -193,7 +193,7 @@ namespace Plugin.App.Wpf.ViewModels
 
         public IObservable<Unit> SaveConfigObservable()
         {
-            return Observable.StartAsync(() => Task.Factory.StartNew((Action)SaveConfig), RxApp.MainThreadScheduler);
+            return Observable.StartAsync(() => Task.Factory.StartNew(SaveConfig), RxApp.MainThreadScheduler);
         }
 
         public SailPlayConfiguratorViewModel(ILogger logger, IDialogService dialogService, RemoteConfigurationService<SailPlayPluginConfig> configurationService, IViewManager viewManager, IScreen screen)

@@ -2,6 +2,7 @@ using Plugin.App.Enums;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.SailPlay;
 using Plugin.Sdk.Wpf.Extensions;
+using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api.UI;
@@ -14,7 +15,7 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using RoutingState = ReactiveUI.RoutingState;
+using System.Windows.Threading;
 
 namespace Plugin.App.Wpf.ViewModels.Loyalty
 {
@@ -46,7 +47,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         [Reactive]
         public bool WindowVisible { get; set; }
 
-        public global::System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as Plugin.Sdk.Wpf.ViewModels.AppRouterScreen)?.View.Dispatcher;
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 
         public string UrlPathSegment { get; } = "ActionChoiceView";
 
